@@ -100,6 +100,7 @@ namespace MaterialBase
             using (MemoryStream streamInMemory = new MemoryStream())
             {
                 stream.CopyTo(streamInMemory);
+                streamInMemory.Position = 0;
 
                 XSSFWorkbook workBook = null;
                 try
@@ -146,7 +147,7 @@ namespace MaterialBase
         /// </summary>
         private static double GetNumericResult(ICell cell)
         {
-            if (cell.CellType == CellType.NUMERIC)
+            if (cell.CellType == CellType.Numeric)
             {
                 return cell.NumericCellValue;
             }
@@ -158,7 +159,7 @@ namespace MaterialBase
             if (index > 0)
             {
                 var cell = cells[index];
-                if (cell.CellType == CellType.NUMERIC)
+                if (cell.CellType == CellType.Numeric)
                 {
                     return cell.NumericCellValue;
                 }
@@ -172,7 +173,7 @@ namespace MaterialBase
         /// </summary>
         private static string GetStringResult(ICell cell)
         {
-            if (cell.CellType == CellType.STRING)
+            if (cell.CellType == CellType.String)
             {
                 return cell.StringCellValue;
             }
@@ -184,7 +185,7 @@ namespace MaterialBase
             if (index > 0)
             {
                 var cell = cells[index];
-                if (cell.CellType == CellType.STRING)
+                if (cell.CellType == CellType.String)
                 {
                     return cell.StringCellValue;
                 }
@@ -196,18 +197,18 @@ namespace MaterialBase
         {
             switch (cell.CellType)
             {
-                case CellType.BLANK:
+                case CellType.Blank:
                     return string.Empty;
-                case CellType.NUMERIC:
+                case CellType.Numeric:
                     return cell.NumericCellValue;
-                case CellType.STRING:
+                case CellType.String:
                     return cell.StringCellValue;
                 // Formula cells give an empty string; their cached result is not read.
-                case CellType.FORMULA:                
+                case CellType.Formula:                
                     return string.Empty;
-                case CellType.ERROR:                            
+                case CellType.Error:                            
                     return string.Empty;
-                case CellType.BOOLEAN:
+                case CellType.Boolean:
                     return cell.BooleanCellValue;
                 case CellType.Unknown:
                     return string.Empty;
