@@ -20,6 +20,8 @@ namespace SeltaDex
     using System.Windows.Input;
     using System.Windows.Media;
 
+    using Binding = System.Windows.Data.Binding;
+
     /// <summary>
     /// Interaction logic for ResultsView.xaml
     /// </summary>

@@ -6,6 +6,8 @@ namespace SeltaDex.Models
 
     using SeltaDex.Enumerations;
 
+    using Units = SeltaDex.Enumerations.Units;
+
     public class CategoryModel
     {
         private readonly Category category;
