@@ -521,7 +521,7 @@ namespace ObdaTo
                 existingValue = preViousValue.ToString();
                 // Each call adds a new "material:value" line. For example, "Steel:A" followed by
                 // Concrete with value B gives "Steel:A" and "Concrete:B" on separate lines.
-                newValue = $"{existingValue}{Environment.NewLine}{materialName}:{value}";
+                newValue = $"{existingValue}{Constants.ENTER}{materialName}:{value}";
             }
             else
             {

@@ -139,8 +139,8 @@ namespace ObdaTo
         /// <param name="useProjectUnits">Whether the project units are used for the thickness.</param>
         public void ProcessMaterial(MaterialModel materialModel, Document document, bool useProjectUnits)
         {
-            // Thickness is in metres unless project units are requested.
-            UnitTypes thicknessUnitType = UnitTypes.m;
+            // Thickness is in millimetres unless project units are requested.
+            UnitTypes thicknessUnitType = UnitTypes.MM;
             if (useProjectUnits)
             {
                 thicknessUnitType = SeltaDex.Utilities.UnitUtils.GetThicknessUnitType(document);
@@ -168,7 +168,7 @@ namespace ObdaTo
                         {
                             var items = MaterialUtils.GetMaterialInformation(revitMaterial, element, null, materialModel, thicknessUnitType);
 
-                            if (items.Any() && materialModel.Unit == SeltaDex.Enumerations.Units.Count)
+                            if (items.Any() && materialModel.Unit == SeltaDex.Enumerations.Units.count)
                             {
                                 MaterialInfo materialInfo = null;
 
@@ -211,7 +211,7 @@ namespace ObdaTo
             materialModel.ThicknessMax = materialInfos.Max(m => m.Thikness);
             materialModel.Area = materialInfos.Sum(m => m.Area);
             materialModel.Volume = materialInfos.Sum(m => m.Volume);
-            if (materialModel.Unit == SeltaDex.Enumerations.Units.Count)
+            if (materialModel.Unit == SeltaDex.Enumerations.Units.count)
             {
                 // CountQuantity is only written for Count materials, and is left untouched for
                 // other units.
@@ -469,12 +469,12 @@ namespace ObdaTo
                 // selectable property.
                 foreach (var parameter in ParametersUtils.GetInstanceParametersNames(element))
                 {
-                    PropertiesSettingsManager.AddProperty(parameter, ParameterTypes.Instance);
+                    PropertiesSettingsManager.AddProperty(parameter, ParameterTypes.Element);
                 }
 
                 foreach (var parameter in ParametersUtils.GetTypeParametersNames(element))
                 {
-                    PropertiesSettingsManager.AddProperty(parameter, ParameterTypes.Type);
+                    PropertiesSettingsManager.AddProperty(parameter, ParameterTypes.ElementType);
                 }
 
                 var materialIds = element.GetMaterialIds(false);
@@ -518,8 +518,8 @@ namespace ObdaTo
                 }
             }
 
-            PropertiesSettingsManager.AddProperty("Family Name", ParameterTypes.Default);
-            PropertiesSettingsManager.AddProperty("Type", ParameterTypes.Default);
+            PropertiesSettingsManager.AddProperty("Family Name", ParameterTypes.None);
+            PropertiesSettingsManager.AddProperty("Type", ParameterTypes.None);
 
             return materials;
         }
@@ -648,7 +648,7 @@ namespace ObdaTo
                     // keeps the category's unit.
                     byte unit = Convert.ToByte(units[key]);
 
-                    if (Enum.IsDefined(typeof(SeltaDex.Enumerations.Units), (int)unit))
+                    if (Enum.IsDefined(typeof(SeltaDex.Enumerations.Units), unit))
                     {
                         materialModel.Unit = (SeltaDex.Enumerations.Units)unit;
                     }
@@ -929,11 +929,11 @@ namespace ObdaTo
                 // Only "m3" and "m2" are mapped, and any other quantity type keeps its default.
                 if (rule.RequiredQuantityType == "m3")
                 {
-                    addRule.RequiredQuantityType = SeltaDex.Enumerations.Units.Volume;
+                    addRule.RequiredQuantityType = SeltaDex.Enumerations.Units.volume;
                 }
                 else if (rule.RequiredQuantityType == "m2")
                 {
-                    addRule.RequiredQuantityType = SeltaDex.Enumerations.Units.Area;
+                    addRule.RequiredQuantityType = SeltaDex.Enumerations.Units.area;
                 }
 
                 addRule.Name = rule.Name;

@@ -32,7 +32,7 @@ namespace ObdaTo
                 string fname = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\app.config";
                 ExeConfigurationFileMap fileMap = new ExeConfigurationFileMap();
                 fileMap.ExeConfigFilename = fname;
-                System.Configuration.Configuration mainConfig= ConfigurationManager.OpenMappedExeConfiguration(fileMap, ObdaTo.None);
+                System.Configuration.Configuration mainConfig= ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
                 return mainConfig.AppSettings.Settings[key].Value;
             }
             catch
@@ -350,9 +350,9 @@ namespace ObdaTo
 
             IEnumerable<MaterialModel> materials = null;
             if (!onlyNotZeroThicknessMaterial)
-                materials= e.Materials.Materials.Where(m => m.Category.Include && m.Unit != Enumerations.Units.Piece);
+                materials= e.Materials.Materials.Where(m => m.Category.Include && m.Unit != SeltaDex.Enumerations.Units.skip);
             else
-                materials = e.Materials.Materials.Where(m => m.Category.Include && m.Unit != Enumerations.Units.Piece && m.Count>0);
+                materials = e.Materials.Materials.Where(m => m.Category.Include && m.Unit != SeltaDex.Enumerations.Units.skip && m.Count>0);
                
             // Divides by the total element count of the filtered materials; if that sum is zero
             // the delta is infinity (or NaN for 0/0), so the progress value cast to int becomes
@@ -395,10 +395,10 @@ namespace ObdaTo
                         {
                             MainDialog.ProgressModel.Value = (int)prgrsPrcnt;
                             IEnumerable<MaterialInfo> materialInfo = MaterialUtils.GetMaterialInformation(material, element, e.Properties.Properties, materialModel, thicknessUnitType);
-                            // Area-based materials are merged into one MaterialInfo per material
+                            // Counted materials are merged into one MaterialInfo per material
                             // model within a category, summing area, volume and quantity;
                             // thickness is zeroed because a summed row has no single thickness.
-                            if (materialInfo.Any() && materialModel.Unit == Enumerations.Units.Square)
+                            if (materialInfo.Any() && materialModel.Unit == SeltaDex.Enumerations.Units.count)
                             {
                                 MaterialInfo squareMaterialInfo = null;
 

@@ -57,24 +57,24 @@ namespace ObdaTo.Helpers
                 // and a warning is attached.
                 if (volume <= 0)
                 {
-                    materialModel.Unit = MaterialsEnumType.M2;
+                    materialModel.Unit = MaterialsEnumType.area;
 
                     exportInfo.Warning = Resources.warningZeroThickness;
                 }
 
                 switch (materialModel.Unit)
                 {
-                    case MaterialsEnumType.COUNT:
+                    case MaterialsEnumType.count:
                         exportInfo.Unit = "COUNT";
                         exportInfo.Quantity = materialModel.Count;
                         break;
 
-                    case MaterialsEnumType.M2:
+                    case MaterialsEnumType.area:
                         exportInfo.Unit = "M2";
                         exportInfo.Quantity = area;
                         break;
 
-                    case MaterialsEnumType.M3:
+                    case MaterialsEnumType.volume:
                         exportInfo.Unit = "M3";
                         exportInfo.Quantity = volume;
                         break;
@@ -91,19 +91,19 @@ namespace ObdaTo.Helpers
                     thickness = UnitUtils.ConvertToInternalUnits(thickness, DisplayUnitType.DUT_METERS);
                     int decimalPlaces = 0;
                     double feet = 0;
-                    // Thikness holds the preferred unit and ThiknessIn the other one; for
-                    // millimetres Thikness takes the inch value and ThiknessIn the millimetre
+                    // Thikness holds the project's unit and ThiknessIn the other one; for
+                    // inches Thikness takes the inch value and ThiknessIn the millimetre
                     // value. Inch values are rounded to 1 place above 0.4 and to 2 places
                     // otherwise.
                     switch (thicknessUnit)
                     {
-                        case UnitTypes.MILIMETERS:
+                        case UnitTypes.In:
                             feet = UnitUtils.ConvertFromInternalUnits(thickness, DisplayUnitType.DUT_DECIMAL_INCHES);
                             decimalPlaces = feet > 0.4 ? 1 : 2;
                             exportInfo.Thikness = Math.Round(feet, decimalPlaces);
                             exportInfo.ThiknessIn = Math.Round(UnitUtils.ConvertFromInternalUnits(thickness, DisplayUnitType.DUT_MILLIMETERS), 1);
                             break;
-                        case UnitTypes.INCHES:
+                        case UnitTypes.MM:
                             feet = UnitUtils.ConvertFromInternalUnits(thickness, DisplayUnitType.DUT_DECIMAL_INCHES);
                             decimalPlaces = feet > 0.4 ? 1 : 2;
                             exportInfo.Thikness = Math.Round(UnitUtils.ConvertFromInternalUnits(thickness, DisplayUnitType.DUT_MILLIMETERS), 1);
@@ -122,14 +122,14 @@ namespace ObdaTo.Helpers
                     // The area comment takes priority; the thickness comment is used only when
                     // area is not flagged. Either one replaces any comment set by
                     // AddAdditionalProperties.
-                    var areaProperty = properties.FirstOrDefault(p => p.Name == LoadedData.Instance.RequeredParameters[RequeredProperties.AREA]);
+                    var areaProperty = properties.FirstOrDefault(p => p.Name == LoadedData.Instance.RequeredParameters[RequeredProperties.Area]);
                     if (areaProperty != null && areaProperty.UseAsComment)
                     {
                         exportInfo.Comment = exportInfo.Area.ToString();
                     }
                     else
                     {
-                        var thicknessProperty = properties.FirstOrDefault(p => p.Name == LoadedData.Instance.RequeredParameters[RequeredProperties.THIKNESS]);
+                        var thicknessProperty = properties.FirstOrDefault(p => p.Name == LoadedData.Instance.RequeredParameters[RequeredProperties.Thickness]);
                         if (thicknessProperty != null && thicknessProperty.UseAsComment)
                         {
                             exportInfo.Comment = exportInfo.Thikness.ToString();
@@ -217,13 +217,13 @@ namespace ObdaTo.Helpers
                 var feet = 0.0;
                 switch (thicknessUnit)
                 {
-                    case UnitTypes.MILIMETERS:
+                    case UnitTypes.In:
                         feet = UnitUtils.ConvertFromInternalUnits(thickness, DisplayUnitType.DUT_DECIMAL_INCHES);
                         decimalPlaces = feet > 0.4 ? 1 : 2;
                         ei.Thikness = Math.Round(feet, decimalPlaces);
                         ei.ThiknessIn = Math.Round(UnitUtils.ConvertFromInternalUnits(thickness, DisplayUnitType.DUT_MILLIMETERS), 1);
                         break;
-                    case UnitTypes.INCHES:
+                    case UnitTypes.MM:
                         feet = UnitUtils.ConvertFromInternalUnits(thickness, DisplayUnitType.DUT_DECIMAL_INCHES);
                         decimalPlaces = feet > 0.4 ? 1 : 2;
                         ei.Thikness = Math.Round(UnitUtils.ConvertFromInternalUnits(thickness, DisplayUnitType.DUT_MILLIMETERS), 1);
@@ -233,23 +233,23 @@ namespace ObdaTo.Helpers
 
                 // Once switched to M2 here, materialModel stays M2 for every remaining layer and
                 // for the caller.
-                if (ei.Thikness <= 0 && materialModel.Unit == MaterialsEnumType.M3 &&
+                if (ei.Thikness <= 0 && materialModel.Unit == MaterialsEnumType.volume &&
                     area.HasValue && area.Value > 0)
                 {
                     // This is a surface like a roof or ceiling that doesn't have a thickness
                     // Force it to M2 so that it can at least be exported
-                    materialModel.Unit = MaterialsEnumType.M2;
+                    materialModel.Unit = MaterialsEnumType.area;
                     ei.Warning = Resources.warningZeroThickness;
                 }
 
                 switch (materialModel.Unit)
                 {
-                    case MaterialsEnumType.COUNT:
+                    case MaterialsEnumType.count:
                         ei.Unit = "COUNT";
                         ei.Quantity = materialModel.Count;
                         break;
 
-                    case MaterialsEnumType.M2:
+                    case MaterialsEnumType.area:
                         ei.Unit = "M2";
                         if (area.HasValue)
                         {
@@ -257,7 +257,7 @@ namespace ObdaTo.Helpers
                         }
                         break;
 
-                    case MaterialsEnumType.M3:
+                    case MaterialsEnumType.volume:
                         ei.Unit = "M3";
                         if (area.HasValue)
                         {
@@ -276,14 +276,14 @@ namespace ObdaTo.Helpers
 
                 if (properties != null)
                 {
-                    var areaProperty = properties.FirstOrDefault(p => p.Name == LoadedData.Instance.RequeredParameters[RequeredProperties.AREA]);
+                    var areaProperty = properties.FirstOrDefault(p => p.Name == LoadedData.Instance.RequeredParameters[RequeredProperties.Area]);
                     if (areaProperty != null && areaProperty.UseAsComment)
                     {
                         ei.Comment = ei.Area.ToString();
                     }
                     else
                     {
-                        var thicknessProperty = properties.FirstOrDefault(p => p.Name == LoadedData.Instance.RequeredParameters[RequeredProperties.THIKNESS]);
+                        var thicknessProperty = properties.FirstOrDefault(p => p.Name == LoadedData.Instance.RequeredParameters[RequeredProperties.Thickness]);
                         if (thicknessProperty != null && thicknessProperty.UseAsComment)
                         {
                             ei.Comment = ei.Thikness.ToString();
@@ -383,10 +383,10 @@ namespace ObdaTo.Helpers
             var parameterValue = string.Empty;
             switch (property.ParameterType)
             {
-                case ParameterTypes.UNKNOWN_PARAMETER:
+                case ParameterTypes.None:
                     return GetParameterValue(property.Name, material, element, elementType, convertToProjectUnits);
 
-                case ParameterTypes.MATERIAL_PARAMETER:
+                case ParameterTypes.Material:
                     var materialParameters = material.GetParameters(property.Name);
                     if (materialParameters.Any())
                     {
@@ -395,7 +395,7 @@ namespace ObdaTo.Helpers
 
                     return string.Empty;
 
-                case ParameterTypes.SHARE_PARAMETER:
+                case ParameterTypes.Element:
                     var sharedParameters = element.GetParameters(property.Name);
                     if (sharedParameters.Any())
                     {
@@ -404,7 +404,7 @@ namespace ObdaTo.Helpers
 
                     return string.Empty;
 
-                case ParameterTypes.TYPE_INSTANCE_PARAMETER:
+                case ParameterTypes.ElementType:
                     if (elementType == null)
                     {
                         return string.Empty;

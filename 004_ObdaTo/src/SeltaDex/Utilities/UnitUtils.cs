@@ -18,16 +18,16 @@ namespace SeltaDex.Utilities
                 case DisplayUnitType.DUT_FRACTIONAL_INCHES:
                 case DisplayUnitType.DUT_DECIMAL_INCHES:
                     // Any feet or inch display counts as imperial.
-                    return MaterialBase.UnitTypes.Imperial;
+                    return MaterialBase.UnitTypes.In;
                 case DisplayUnitType.DUT_METERS:
                 case DisplayUnitType.DUT_CENTIMETERS:
                 case DisplayUnitType.DUT_MILLIMETERS:
                 case DisplayUnitType.DUT_METERS_CENTIMETERS:
                 case DisplayUnitType.DUT_DECIMETERS:
-                    return MaterialBase.UnitTypes.mm;
+                    return MaterialBase.UnitTypes.MM;
                 // Every other length unit, including metric ones not listed, falls back to mm.
                 default:
-                    return MaterialBase.UnitTypes.mm;
+                    return MaterialBase.UnitTypes.MM;
             }
         }
         #endregion
