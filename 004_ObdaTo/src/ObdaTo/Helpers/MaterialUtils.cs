@@ -274,6 +274,8 @@ namespace ObdaTo.Helpers
                     ei.Volume = UnitUtils.ConvertFromInternalUnits(area.Value * layers[i].Width, DisplayUnitType.DUT_CUBIC_METERS);
                 }
 
+                ei.IsValidThickness = ei.Thikness != 0 || ei.ThiknessIn != 0;
+
                 if (properties != null)
                 {
                     var areaProperty = properties.FirstOrDefault(p => p.Name == LoadedData.Instance.RequeredParameters[RequeredProperties.Area]);
