@@ -38,7 +38,6 @@ namespace Autodesk.Revit.UI
     {
         Succeeded,
         Failed,
-        Cancelled,
     }
 
     public interface IExternalApplication

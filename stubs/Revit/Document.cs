@@ -189,9 +189,7 @@ namespace Autodesk.Revit.DB
             { DisplayUnitType.DUT_CENTIMETERS, 30.48 },
             { DisplayUnitType.DUT_MILLIMETERS, 304.8 },
             { DisplayUnitType.DUT_METERS_CENTIMETERS, 0.3048 },
-            { DisplayUnitType.DUT_SQUARE_FEET, 1 },
             { DisplayUnitType.DUT_SQUARE_METERS, 0.3048 * 0.3048 },
-            { DisplayUnitType.DUT_CUBIC_FEET, 1 },
             { DisplayUnitType.DUT_CUBIC_METERS, 0.3048 * 0.3048 * 0.3048 },
         };
 

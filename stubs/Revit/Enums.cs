@@ -29,14 +29,12 @@ namespace Autodesk.Revit.DB
         Text,
         MultilineText,
         YesNo,
-        Integer,
         Length,
         Area,
     }
 
     public enum StorageType
     {
-        None,
         Integer,
         Double,
         String,
@@ -62,9 +60,7 @@ namespace Autodesk.Revit.DB
         DUT_CENTIMETERS,
         DUT_MILLIMETERS,
         DUT_METERS_CENTIMETERS,
-        DUT_SQUARE_FEET,
         DUT_SQUARE_METERS,
-        DUT_CUBIC_FEET,
         DUT_CUBIC_METERS,
     }
 
@@ -92,7 +88,6 @@ namespace Autodesk.Revit.DB
     public enum ViewFamily
     {
         ThreeDimensional,
-        FloorPlan,
     }
 }
 
@@ -101,7 +96,6 @@ namespace Autodesk.Revit.Attributes
     public enum TransactionMode
     {
         Manual,
-        ReadOnly,
     }
 
     [System.AttributeUsage(System.AttributeTargets.Class)]

@@ -52,7 +52,6 @@ namespace Autodesk.Revit.DB
                     case ParameterType.MultilineText:
                         return value is ElementId ? StorageType.ElementId : StorageType.String;
                     case ParameterType.YesNo:
-                    case ParameterType.Integer:
                         return StorageType.Integer;
                     default:
                         return StorageType.Double;
