@@ -80,6 +80,15 @@ namespace Autodesk.Revit.DB
         public Element GetElement(ElementId id) => id == null ? null : elements.FirstOrDefault(e => e.Id.IntegerValue == id.IntegerValue);
 
         public Units GetUnits() => Units;
+
+        /// <summary>Changing the model needs an open transaction.</summary>
+        internal void CheckModifiable()
+        {
+            if (!IsModifiable)
+            {
+                throw new InvalidOperationException("The document is not modifiable: no transaction is open.");
+            }
+        }
     }
 
     public class Settings

@@ -292,23 +292,15 @@ namespace Autodesk.Revit.DB
 
         public bool DisableTemporaryViewMode(TemporaryViewMode mode)
         {
-            Modify();
+            Document.CheckModifiable();
             IsolatedElementIds = new List<ElementId>();
             return true;
         }
 
         public void IsolateElementsTemporary(ICollection<ElementId> elementIds)
         {
-            Modify();
+            Document.CheckModifiable();
             IsolatedElementIds = elementIds.ToList();
-        }
-
-        private void Modify()
-        {
-            if (!Document.IsModifiable)
-            {
-                throw new InvalidOperationException("The document is not modifiable: no transaction is open.");
-            }
         }
     }
 

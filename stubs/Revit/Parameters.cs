@@ -82,11 +82,7 @@ namespace Autodesk.Revit.DB
 
         private bool Store(StorageType storageType, object newValue)
         {
-            if (!owner.Document.IsModifiable)
-            {
-                throw new InvalidOperationException("The document is not modifiable: no transaction is open.");
-            }
-
+            owner.Document.CheckModifiable();
             if (IsReadOnly || StorageType != storageType)
             {
                 return false;
@@ -219,11 +215,7 @@ namespace Autodesk.Revit.DB
         /// <summary>A type binding gives each element type of its categories the parameter, without a value.</summary>
         public bool Insert(Definition definition, Binding binding, BuiltInParameterGroup group)
         {
-            if (!document.IsModifiable)
-            {
-                throw new InvalidOperationException("The document is not modifiable: no transaction is open.");
-            }
-
+            document.CheckModifiable();
             foreach (var type in document.Elements.OfType<ElementType>().Where(t => t.Category != null && binding.Categories.Items.Contains(t.Category)))
             {
                 if (!type.GetParameters(definition.Name).Any(p => p.GUID == definition.Guid))
