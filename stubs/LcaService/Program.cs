@@ -197,7 +197,7 @@ namespace LcaService
                     ?? resources.FirstOrDefault(r => string.Equals((string)r["staticFullName"], material, StringComparison.OrdinalIgnoreCase));
                 var unit = Text(cell("QTY_TYPE")).ToLowerInvariant().Replace("count", "unit");
                 var factor = (double?)resource?["kgCO2e"]?[unit];
-                var thickness = Number(cell("THICKNESS_MM")).ToString(CultureInfo.InvariantCulture);
+                var thickness = (Number(cell("THICKNESS_MM")) != 0 ? Number(cell("THICKNESS_MM")) : Number(cell("THICKNESS_IN"))).ToString(CultureInfo.InvariantCulture);
                 if (factor == null)
                 {
                     rows.Add(new object[] { Text(cell("CLASS")), material, "IGNORED", 0.0, 0.0, string.Empty, string.Empty, 0.0, 0.0, Text(cell("WARNINGS")), thickness });

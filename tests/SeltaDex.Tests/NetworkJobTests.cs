@@ -17,22 +17,31 @@ namespace SeltaDex.Tests
         private const string Anna = "anna";
         private const string AnnasPassword = "carbon-2026";
 
-        /// <summary>The takeoff of the model's walls and column, as SettingsCommand collects it.</summary>
+        /// <summary>The takeoff of the model's walls, column and counted windows, as SettingsCommand collects it.</summary>
         private static List<MaterialInfo> Takeoff(Model model)
         {
             RevitUtil.Instance.Clear();
             var links = RevitUtil.Instance.GetDocuments(model.Doc);
             var unitType = SeltaDex.Utilities.UnitUtils.GetThicknessUnitType(model.Doc);
             var infos = new List<MaterialInfo>();
-            foreach (var category in new[] { BuiltInCategory.OST_Walls, BuiltInCategory.OST_StructuralColumns })
+            foreach (var category in new[] { BuiltInCategory.OST_Walls, BuiltInCategory.OST_StructuralColumns, BuiltInCategory.OST_Windows })
             {
-                foreach (var material in RevitUtil.Instance.CollectMaterials(model.Doc, links, Model.Category(category, Units.volume), ElementId.InvalidElementId))
+                var unit = category == BuiltInCategory.OST_Windows ? Units.count : Units.volume;
+                foreach (var material in RevitUtil.Instance.CollectMaterials(model.Doc, links, Model.Category(category, unit), ElementId.InvalidElementId))
                 {
-                    material.ResourceId = material.Name == "Concrete" ? "concrete_c30_37" : null;
-                    foreach (var element in material.Elements)
+                    material.ResourceId = material.Name == "Concrete" ? "concrete_c30_37" : material.Name == "Glass" ? "window_double" : null;
+                    var rows = material.Elements.SelectMany(element => MaterialUtils.GetMaterialInformation(DocumentHelper.GetMaterial(model.Doc, new ElementId(material.Id)), element, null, material, unitType)).ToList();
+                    if (unit == Units.count)
                     {
-                        infos.AddRange(MaterialUtils.GetMaterialInformation(DocumentHelper.GetMaterial(model.Doc, new ElementId(material.Id)), element, null, material, unitType));
+                        // CollectMaterialsData merges a counted material into its first row, with no thickness.
+                        rows[0].Area = rows.Sum(m => m.Area);
+                        rows[0].Volume = rows.Sum(m => m.Volume);
+                        rows[0].Thikness = 0;
+                        rows[0].Quantity = rows.Count;
+                        rows.RemoveRange(1, rows.Count - 1);
                     }
+
+                    infos.AddRange(rows);
                 }
             }
 
@@ -113,14 +122,15 @@ namespace SeltaDex.Tests
             HttpTask.CallFileUpload(Written("Results"), true, "1.0");
             var results = new ExcelImport().GetCalculationResults(HttpTask.GetResultsHttpTask(Written("Results"), "Results.xlsx", "2020", "1.0")).ToList();
 
-            // Concrete 2 m3 and 1 m3 at 300 kg/m3 by its OCLID, insulation 1 and 0.5 m3 at 40 by its name.
-            Assert.Equal(new[] { "Concrete", "Concrete", "Insulation", "Insulation", "Steel" }, results.Select(r => r.IFCMaterial));
-            Assert.Equal(new[] { 0.6, 0.3, 0.0, 0.0, 0.0 }, results.Select(r => Math.Round(r.ResultAbsolute / 1000, 1)));
-            Assert.Equal(new[] { 300.0, 300.0, 40.0, 40.0, 0.0 }, results.Select(r => Math.Round(r.ResultByVolume, 6)));
-            Assert.Equal(new[] { 62.5, 31.2, 4.2, 2.1, 0.0 }, results.Select(r => Math.Round(r.PercentOfTotal, 6)));
-            Assert.Equal(new[] { 1.0, 2.0, 3.0, 4.0, 0.0 }, results.Select(r => r.AbsoluteShareQuintile));
-            Assert.Equal(new[] { 1.0, 2.0, 3.0, 4.0, 0.0 }, results.Select(r => r.IntensityQuintile));
-            Assert.Equal(new[] { "OK", "OK", "OK", "OK", "IGNORED" }, results.Select(r => r.ResultStatus));
+            // Concrete 2 m3 and 1 m3 at 300 kg/m3 by its OCLID, insulation 1 and 0.5 m3 at 40 by its name,
+            // the glass of 2 counted windows (0.02 m3) at 80 kg a unit by its OCLID.
+            Assert.Equal(new[] { "Concrete", "Concrete", "Insulation", "Insulation", "Steel", "Glass" }, results.Select(r => r.IFCMaterial));
+            Assert.Equal(new[] { 0.6, 0.3, 0.0, 0.0, 0.0, 0.2 }, results.Select(r => Math.Round(r.ResultAbsolute / 1000, 1)));
+            Assert.Equal(new[] { 300.0, 300.0, 40.0, 40.0, 0.0, 8000.0 }, results.Select(r => Math.Round(r.ResultByVolume, 6)));
+            Assert.Equal(new[] { 53.6, 26.8, 3.6, 1.8, 0.0, 14.2 }, results.Select(r => Math.Round(r.PercentOfTotal, 6)));
+            Assert.Equal(new[] { 1.0, 2.0, 4.0, 5.0, 0.0, 3.0 }, results.Select(r => r.AbsoluteShareQuintile));
+            Assert.Equal(new[] { 2.0, 3.0, 4.0, 5.0, 0.0, 1.0 }, results.Select(r => r.IntensityQuintile));
+            Assert.Equal(new[] { "OK", "OK", "OK", "OK", "IGNORED", "OK" }, results.Select(r => r.ResultStatus));
             Assert.Equal(new[] { "concrete_c30_37", "mineral_wool" }, results.Take(4).Select(r => r.IdData).Distinct());
             // SettingsCommand finds each material's rows by name, class and thickness validity.
             Assert.All(takeoff, m => Assert.Contains(results, r => string.Compare(r.IFCMaterial, m.Material, true) == 0 && string.Compare(r.Class, m.Class, true) == 0 && r.IsValidThickness == m.IsValidThickness));

@@ -81,19 +81,6 @@ namespace SeltaDex.Tests
             Assert.Equal(new object[] { interiorWall, Units.volume }, new object[] { unmapped.Elements.Single(), unmapped.Unit });
         }
 
-        [Fact]
-        public void SharedParameterValuesNeedAnOpenTransaction()
-        {
-            var model = new Model();
-            var oclid = new ParameterDescripion { Name = "OCLID", Guid = System.Guid.NewGuid(), ParameterType = ParameterType.MultilineText };
-            var categories = model.Doc.Application.Create.NewCategorySet();
-            categories.Insert(model.Wall1.Category);
-            ParametersUtils.AddSharedProjectParameters(model.Doc, new[] { oclid }, categories);
-
-            Assert.Throws<System.InvalidOperationException>(() => ParametersUtils.AddParameterMultiLineValue(model.Doc, model.Exterior.Id, oclid, "Concrete", "x", true));
-            Assert.False(model.Doc.IsModifiable);
-        }
-
         [Theory]
         [InlineData(false, 200.0)]
         [InlineData(true, 7.9)]

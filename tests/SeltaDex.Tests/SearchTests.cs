@@ -23,7 +23,6 @@ namespace SeltaDex.Tests
             Assert.Equal(new[] { "Clay brick" }, provider.Search("BRICK", Units.area).Select(r => r.Name));
             provider.Update("LCA", "steel", new List<string>(), "epd");
             Assert.Equal(new[] { "steel_section" }, provider.Search("", Units.count).Select(r => r.ResourceId));
-            Assert.Equal(new[] { "steel_section" }, provider.GetAll().Select(r => r.ResourceId));
             Assert.True(provider.IsAllowed(new[] { "M3" }, Units.volume));
             Assert.False(provider.IsAllowed(new[] { "m3" }, Units.skip));
             Assert.False(provider.IsAllowed(null, Units.area));

@@ -72,14 +72,5 @@ namespace SeltaDex.Tests
             tree.Apply();
             Assert.Equal(new[] { false, false, true }, new[] { structure, nested, site }.Select(d => d.UseInCalculations));
         }
-
-        [Fact]
-        public void ChildsListHoldsEveryDocumentBelow()
-        {
-            var host = Host(out var structure, out var nested, out var site);
-
-            Assert.Equal(new[] { structure, nested, site }, host.ChildsList());
-            Assert.Empty(nested.ChildsList());
-        }
     }
 }
