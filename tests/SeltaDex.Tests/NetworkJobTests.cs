@@ -74,18 +74,24 @@ namespace SeltaDex.Tests
         [Fact]
         public void RefreshMaterials_DownloadsTheDatabaseOnlyWhenSignedIn()
         {
+            var folder = Path.GetDirectoryName(ObdaTo.Constants.FILE_PATH_RESOURCE_DUMP);
+            if (Directory.Exists(folder))
+            {
+                Directory.Delete(folder, true);
+            }
+
             try
             {
+                // The dialog makes its provider when it opens, before the user signs in.
+                var provider = new SearchProvider();
                 LcaServiceFixture.SignIn("late", "expired-2026");
                 RevitUtil.Instance.RefreshMaterials();
                 Assert.False(File.Exists(ObdaTo.Constants.FILE_PATH_RESOURCE_DUMP));
                 Assert.False(File.Exists(ObdaTo.Constants.FILE_PATH_SPECIAL_RULES));
 
-                Directory.CreateDirectory(Path.GetDirectoryName(ObdaTo.Constants.FILE_PATH_RESOURCE_DUMP));
                 LcaServiceFixture.SignIn(Anna, AnnasPassword);
                 RevitUtil.Instance.RefreshMaterials();
 
-                var provider = new SearchProvider();
                 provider.Update("LCA", "concrete", "EU", "epd");
                 Assert.Equal(new[] { "concrete_low_carbon" }, provider.Search("", Units.volume).Select(r => r.ResourceId));
                 Assert.Contains("Recycled aggregate", RevitUtil.Instance.LoadSpecialRules(true).Select(r => r.Name));

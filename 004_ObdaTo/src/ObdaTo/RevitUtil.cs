@@ -714,6 +714,7 @@ namespace ObdaTo
             if (InternetConnection.ConnectMain())
             {
                 System.Net.HttpStatusCode state;
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Constants.FILE_PATH_RESOURCE_DUMP));
 
                 // The rules download runs only after the materials request is not Unauthorized. An
                 // Unauthorized response on either request stops here.

@@ -18,16 +18,21 @@ namespace ObdaTo
     /// </summary>
     internal class SearchProvider : ISearchProvider
     {
-        private readonly MaterialsDescription description;
         private string dataProperties;
         private string material;
         private List<string> countries;
         private string type;
 
-        public SearchProvider()
+        /// <summary>
+        /// The database now in use, read at each call: a sign-in may have downloaded it since.
+        /// </summary>
+        private MaterialsDescription Description
         {
-            var path = File.Exists(Constants.FILE_PATH_RESOURCE_DUMP) ? Constants.FILE_PATH_RESOURCE_DUMP : Constants.FILE_PATH_DEFAULT_RESOURCE_DUMP;
-            this.description = JsonConvert.DeserializeObject<MaterialsDescription>(File.ReadAllText(path));
+            get
+            {
+                var path = File.Exists(Constants.FILE_PATH_RESOURCE_DUMP) ? Constants.FILE_PATH_RESOURCE_DUMP : Constants.FILE_PATH_DEFAULT_RESOURCE_DUMP;
+                return JsonConvert.DeserializeObject<MaterialsDescription>(File.ReadAllText(path));
+            }
         }
 
         public void Update(string dataProperties, string material, string country, string type)
@@ -61,22 +66,22 @@ namespace ObdaTo
 
         public Dictionary<string, string> GetDataProperties()
         {
-            return this.description.DataDomains ?? new Dictionary<string, string>();
+            return this.Description.DataDomains ?? new Dictionary<string, string>();
         }
 
         public Dictionary<string, string> GetMaterials(string dataDomain)
         {
-            return this.Used(this.description.ResourceSubTypes, dataDomain, m => m.ResourceSubType);
+            return this.Used(this.Description.ResourceSubTypes, dataDomain, m => m.ResourceSubType);
         }
 
         public Dictionary<string, string> GetCountries(string dataDomain)
         {
-            return this.Used(this.description.Countries, dataDomain, m => m.Area);
+            return this.Used(this.Description.Countries, dataDomain, m => m.Area);
         }
 
         public Dictionary<string, string> GetTypes(string dataDomain)
         {
-            return this.Used(this.description.DataSourceTypes, dataDomain, m => m.DataSourceType);
+            return this.Used(this.Description.DataSourceTypes, dataDomain, m => m.DataSourceType);
         }
 
         /// <summary>
@@ -96,7 +101,7 @@ namespace ObdaTo
 
         private IEnumerable<MaterialDescription> Resources(string dataDomain)
         {
-            return (this.description.Materials ?? new List<MaterialDescription>())
+            return (this.Description.Materials ?? new List<MaterialDescription>())
                 .Where(m => string.IsNullOrEmpty(dataDomain) || (m.DataProperties != null && m.DataProperties.Contains(dataDomain)));
         }
 
