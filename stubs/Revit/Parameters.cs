@@ -59,8 +59,10 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        /// <summary>Empty for a parameter that is not shared.</summary>
-        public Guid GUID => Definition.Guid;
+        /// <summary>Only a shared parameter has one: reading it on another throws.</summary>
+        public Guid GUID => IsShared ? Definition.Guid : throw new InvalidOperationException("The parameter is not a shared parameter.");
+
+        public bool IsShared => Definition.Guid != Guid.Empty;
 
         public bool IsReadOnly { get; internal set; }
 
@@ -218,7 +220,7 @@ namespace Autodesk.Revit.DB
             document.CheckModifiable();
             foreach (var type in document.Elements.OfType<ElementType>().Where(t => t.Category != null && binding.Categories.Items.Contains(t.Category)))
             {
-                if (!type.GetParameters(definition.Name).Any(p => p.GUID == definition.Guid))
+                if (!type.GetParameters(definition.Name).Any(p => p.IsShared && p.GUID == definition.Guid))
                 {
                     type.AddParameter(definition, null, null);
                 }

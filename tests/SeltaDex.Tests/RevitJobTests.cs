@@ -55,6 +55,8 @@ namespace SeltaDex.Tests
             var interior = model.Doc.Add(new WallType("Interior", new CompoundStructureLayer(Model.Mm(100), model.Concrete.Id)));
             var interiorWall = model.Add(new Wall(interior, Model.M2(4)));
             var parameters = (Dictionary<string, ParameterDescripion>)typeof(RevitUtil).GetField("parametersCompound", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(RevitUtil.Instance);
+            // A parameter of the user's own that shares a name with a shared one.
+            model.Exterior.AddParameter("Mapping", ParameterType.Text, "by hand");
             var categories = model.Doc.Application.Create.NewCategorySet();
             foreach (Category category in model.Doc.Settings.Categories)
             {
@@ -117,6 +119,42 @@ namespace SeltaDex.Tests
             model.Add(new Wall(model.Doc.Add(new WallType("Hollow", new CompoundStructureLayer(0, model.Concrete.Id))), Model.M2(3)));
             RevitUtil.Instance.Clear();
             Assert.False(RevitUtil.Instance.HasThickness(concrete, model.Doc));
+
+            // A layer after an empty one of the same material takes none of its warning.
+            var sandwich = model.Add(new Wall(model.Doc.Add(new WallType("Sandwich", new CompoundStructureLayer(0, model.Concrete.Id), new CompoundStructureLayer(Model.Mm(100), model.Concrete.Id))), Model.M2(3)));
+            var layers = MaterialUtils.GetMaterialInformation(model.Concrete, sandwich, null, concrete, UnitTypes.MM).ToList();
+            Assert.Equal(new[] { ObdaTo.Properties.Resources.warningZeroThickness, null }, layers.Select(l => l.Warning));
+            Assert.Equal(new[] { 0.0, 100.0 }, layers.Select(l => l.Thikness));
+
+            // A counted material with no volume stays counted.
+            model.Add(new FamilyInstance(BuiltInCategory.OST_Windows, model.Doc.Add(new ElementType(BuiltInCategory.OST_Windows, "Film")))).SetMaterialQuantity(model.Glass.Id, Model.M2(1.5), 0);
+            var film = Collect(model, BuiltInCategory.OST_Windows, Units.count).Single(m => !m.HasValidThickness);
+            RevitUtil.Instance.ProcessMaterial(film, model.Doc, false);
+            Assert.Equal(new object[] { Units.count, 1.0 }, new object[] { film.Unit, film.CountQuantity });
+        }
+
+        [Fact]
+        public void CollectMaterials_TakesALinkedElementsMaterialFromItsOwnModel()
+        {
+            var host = new Model();
+            var masonry = new Document("Masonry");
+            masonry.Add(new Phase("Existing"));
+            masonry.Add(new Phase("New Construction"));
+            var brick = masonry.Add(new Material("Brick"));
+            Assert.Equal(host.Concrete.Id, brick.Id);
+            masonry.Add(new Wall(masonry.Add(new WallType("Brick wall", new CompoundStructureLayer(Model.Mm(120), brick.Id))), Model.M2(6)));
+            host.Doc.Add(new RevitLinkInstance(host.Doc.Add(new RevitLinkType("Masonry.rvt", masonry))));
+            RevitUtil.Instance.Clear();
+            var tree = new TreeViewVewModel(RevitUtil.Instance.GetDocuments(host.Doc));
+            tree.Root.IsChecked = true;
+            tree.Apply();
+
+            var materials = RevitUtil.Instance.CollectMaterials(host.Doc, RevitUtil.Instance.GetDocuments(host.Doc), Model.Category(BuiltInCategory.OST_Walls, Units.volume), AllPhases).ToList();
+
+            Assert.Equal(new[] { "Concrete", "Insulation", "Brick" }, materials.Select(m => m.Name));
+            Assert.Equal(new[] { 2, 2, 1 }, materials.Select(m => m.Elements.Count));
+            RevitUtil.Instance.ProcessMaterial(materials[2], host.Doc, false);
+            Assert.Equal(120, materials[2].ThicknessMax, 6);
         }
 
         [Fact]

@@ -186,8 +186,8 @@ namespace ObdaTo
         }
 
         /// <summary>
-        /// Looks in the host first, then in each loaded link in collector order, returning the
-        /// first material with that id or null. The id is an integer in each link's own id space,
+        /// Looks in the given document first, then in each of its loaded links in collector order,
+        /// returning the first material with that id or null. The id is an integer in each link's own id space,
         /// so the same value can name different materials in different documents.
         /// </summary>
         public static Material GetMaterial(Document document, ElementId id)

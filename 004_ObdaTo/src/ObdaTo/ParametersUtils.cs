@@ -260,9 +260,10 @@ namespace ObdaTo
                 string originalFile = app.SharedParametersFilename;
 
                 // A new empty temp file is used as the shared parameter file, so the user's own
-                // shared parameter file is never written to. The empty file created by
-                // GetTempFileName stays behind; only the ".txt" copy is deleted.
-                string tempFile = System.IO.Path.GetTempFileName() + ".txt";
+                // shared parameter file is never written to. Both it and the empty file created
+                // by GetTempFileName are deleted.
+                string tempName = System.IO.Path.GetTempFileName();
+                string tempFile = tempName + ".txt";
                 using (System.IO.File.Create(tempFile)) { }
                 // The application-wide shared parameter file is swapped here. The finally block
                 // restores it, but the throws before the try leave it pointing at the temp file.
@@ -340,6 +341,7 @@ namespace ObdaTo
                 {
                     app.SharedParametersFilename = originalFile;
                     System.IO.File.Delete(tempFile);
+                    System.IO.File.Delete(tempName);
                 }
 
                 // After a rollback the status is no longer Started, so the commit is skipped.
@@ -375,7 +377,8 @@ namespace ObdaTo
 
                 string originalFile = app.SharedParametersFilename;
 
-                string tempFile = System.IO.Path.GetTempFileName() + ".txt";
+                string tempName = System.IO.Path.GetTempFileName();
+                string tempFile = tempName + ".txt";
                 using (System.IO.File.Create(tempFile)) { }
                 app.SharedParametersFilename = tempFile;
 
@@ -461,6 +464,7 @@ namespace ObdaTo
                 {
                     app.SharedParametersFilename = originalFile;
                     System.IO.File.Delete(tempFile);
+                    System.IO.File.Delete(tempName);
                 }
 
                 if (actionTransaction.GetStatus() == TransactionStatus.Started)
@@ -485,8 +489,8 @@ namespace ObdaTo
             if (elementType == null) return;
 
             // The parameter is matched by both name and GUID, so a same-named parameter from
-            // another definition is not written.
-            Parameter param = elementType.GetParameters(parameterDescripion.Name).FirstOrDefault(p => p.GUID == parameterDescripion.Guid);
+            // another definition, or one that is not shared, is not written.
+            Parameter param = elementType.GetParameters(parameterDescripion.Name).FirstOrDefault(p => p.IsShared && p.GUID == parameterDescripion.Guid);
 
             if (param == null) return;
 
@@ -506,7 +510,7 @@ namespace ObdaTo
 
             if (elementType == null) return;
 
-            Parameter param = elementType.GetParameters(parameterDescripion.Name).FirstOrDefault(p => p.GUID == parameterDescripion.Guid);
+            Parameter param = elementType.GetParameters(parameterDescripion.Name).FirstOrDefault(p => p.IsShared && p.GUID == parameterDescripion.Guid);
 
             string newValue = value;
 
@@ -538,18 +542,17 @@ namespace ObdaTo
 
         public static object GetParameterValue(Element element, ParameterDescripion parameterDescripion, bool convertToProjectUnits)
         {
-            // The value is read from the element's type, not the element. convertToProjectUnits is
-            // not passed on, so doubles come back in internal units.
+            // The value is read from the element's type, not the element.
             Element elementType = element.Document.GetElement(element.GetTypeId());
 
             if (elementType == null) return null;
 
             Parameter param = elementType.GetParameters(parameterDescripion.Name).OfType<Parameter>()
-                .FirstOrDefault(p => p.GUID == parameterDescripion.Guid);
+                .FirstOrDefault(p => p.IsShared && p.GUID == parameterDescripion.Guid);
 
             if (param == null) return null;
 
-            return GetParameterValue(element, param);
+            return GetParameterValue(element, param, convertToProjectUnits);
         }
 
         /// <summary>

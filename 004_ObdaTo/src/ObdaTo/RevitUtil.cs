@@ -162,7 +162,7 @@ namespace ObdaTo
                 {
                     if (materialId.IntegerValue == materialModel.Id)
                     {
-                        Material revitMaterial = DocumentHelper.GetMaterial(document, materialId);
+                        Material revitMaterial = DocumentHelper.GetMaterial(element.Document, materialId);
 
                         if (revitMaterial != null)
                         {
@@ -237,7 +237,7 @@ namespace ObdaTo
                 {
                     if (materialId.IntegerValue == materialModel.Id)
                     {
-                        Material revitMaterial = DocumentHelper.GetMaterial(document, materialId);
+                        Material revitMaterial = DocumentHelper.GetMaterial(element.Document, materialId);
 
                         if (revitMaterial != null)
                         {
@@ -481,10 +481,10 @@ namespace ObdaTo
 
                 foreach (ElementId id in materialIds)
                 {
-                   // Elements from linked documents carry ids from their own document. When the id
-                   // is not a host material, each loaded link is searched and the first link
-                   // holding a material with that id is used.
-                   Material material = document.GetElement(id) as Material;
+                   // Elements from linked documents carry ids from their own document, so the
+                   // material is looked up there first. When that fails, each loaded link is
+                   // searched and the first link holding a material with that id is used.
+                   Material material = element.Document.GetElement(id) as Material;
 
                     if (material == null)
                     {
@@ -549,10 +549,11 @@ namespace ObdaTo
         }
 
         /// <summary>
-        /// Finds or creates the model for this element's material. Models match on material id, EPD
-        /// number, resource id, mapping and thickness validity, so one material splits into several
-        /// models when its elements carry different stored values or only some have valid
-        /// thickness. Stored values are looked up by material name, matching how Save writes them.
+        /// Finds or creates the model for this element's material. Models match on material id and
+        /// name, EPD number, resource id, mapping and thickness validity, so one material splits
+        /// into several models when its elements carry different stored values or only some have
+        /// valid thickness. Stored values are looked up by material name, matching how Save writes
+        /// them.
         /// </summary>
         private MaterialModel ApplyParameters(Document document, CategoryModel category, List<MaterialModel> materials, Element element, ElementId id, Material material)
         {
@@ -590,7 +591,7 @@ namespace ObdaTo
                 resourceId = oclIds[key]?.ToString();
             }
 
-            materialModel = materials.FirstOrDefault(m => m.Id == id.IntegerValue && m.EPDNumber == epdNumber && m.ResourceId == resourceId && m.MappedMaterial == mappedName && m.HasValidThickness == hasValidThickness);
+            materialModel = materials.FirstOrDefault(m => m.Id == id.IntegerValue && m.Name == material.Name && m.EPDNumber == epdNumber && m.ResourceId == resourceId && m.MappedMaterial == mappedName && m.HasValidThickness == hasValidThickness);
 
             // Specification, solidity, cost, service life and unit come only from the element that
             // creates the model. Later matching elements with different stored values don't change
@@ -789,26 +790,23 @@ namespace ObdaTo
 
             // Only link instances whose type is in the tree and marked UseInCalculations are read.
             // Each placed instance adds its document's elements, so a link placed twice
-            // contributes them twice. Link elements are added in no fixed order.
-            Parallel.ForEach(this.GetLinkDocuments(document).Where(d => linkDocument.ChildsList().Any(l => l.UseInCalculations && l.RevitLinkType.IntegerValue == d.GetTypeId().IntegerValue)), (RevitLinkInstance item) =>
+            // contributes them twice. The Revit API is single-threaded, so the links are read one
+            // after another on this thread.
+            foreach (RevitLinkInstance item in this.GetLinkDocuments(document).Where(d => linkDocument.ChildsList().Any(l => l.UseInCalculations && l.RevitLinkType.IntegerValue == d.GetTypeId().IntegerValue)))
             {
                 Document revitDoc = item.GetLinkDocument();
 
                 // An unloaded link has no document and is skipped.
                 if (revitDoc == null)
                 {
-                    return;
+                    continue;
                 }
 
                 var linkCollection = new FilteredElementCollector(revitDoc);
                 var linkElements = linkCollection.WhereElementIsNotElementType().ToElements();
 
-                // List<T> is not thread-safe, so appends from the parallel loop are serialized.
-                lock (result)
-                {
-                    result.AddRange(linkElements);
-                }
-            });
+                result.AddRange(linkElements);
+            }
 
             return result;
         }

@@ -372,7 +372,7 @@ namespace ObdaTo
                 {
                     foreach (var id in element.GetMaterialIds(false))
                     {
-                        var material = DocumentHelper.GetMaterial(document, id);
+                        var material = DocumentHelper.GetMaterial(element.Document, id);
                         if (material == null)
                             continue;
 
@@ -380,9 +380,9 @@ namespace ObdaTo
                         // With the skip flag set, only elements recorded as having thickness are
                         // matched, otherwise any element of the material model.
                         if (!onlyNotZeroThicknessMaterial)
-                            materialModel = materials.FirstOrDefault(m => m.Category == category && m.Id == id.IntegerValue && m.Elements.Any(el => el.Id.IntegerValue == element.Id.IntegerValue));
+                            materialModel = materials.FirstOrDefault(m => m.Category == category && m.Id == id.IntegerValue && m.Name == material.Name && m.Elements.Any(el => el.Id.IntegerValue == element.Id.IntegerValue));
                         else
-                            materialModel = materials.FirstOrDefault(m => m.Category == category && m.Id == id.IntegerValue &&  m.ElementsHasThickness.Any(el => el.Id.IntegerValue == element.Id.IntegerValue));
+                            materialModel = materials.FirstOrDefault(m => m.Category == category && m.Id == id.IntegerValue && m.Name == material.Name &&  m.ElementsHasThickness.Any(el => el.Id.IntegerValue == element.Id.IntegerValue));
 
                         if (materialModel == null)
                             continue;

@@ -18,8 +18,8 @@ namespace ObdaTo.Helpers
     {
         /// <summary>
         /// Returns one entry per compound layer that uses this material, or one element-wide entry
-        /// when there are no matching layers or no compound structure. The unit on materialModel
-        /// may be switched to M2 as a side effect.
+        /// when there are no matching layers or no compound structure. A volume unit on
+        /// materialModel may be switched to M2 as a side effect.
         /// </summary>
         public static IEnumerable<MaterialInfo> GetMaterialInformation(Material material, Element element, IEnumerable<PropertyModel> properties, MaterialModel materialModel,
             MaterialBase.UnitTypes thicknessUnit)
@@ -53,11 +53,14 @@ namespace ObdaTo.Helpers
                 var area = UnitUtils.ConvertFromInternalUnits(element.GetMaterialArea(material.Id, false), DisplayUnitType.DUT_SQUARE_METERS);
                 var volume = UnitUtils.ConvertFromInternalUnits(element.GetMaterialVolume(material.Id), DisplayUnitType.DUT_CUBIC_METERS);
 
-                // With no volume the material is treated as a surface, so the unit is forced to M2
-                // and a warning is attached.
+                // With no volume the material is treated as a surface, so a volume unit is forced
+                // to M2, and a warning is attached.
                 if (volume <= 0)
                 {
-                    materialModel.Unit = MaterialsEnumType.area;
+                    if (materialModel.Unit == MaterialsEnumType.volume)
+                    {
+                        materialModel.Unit = MaterialsEnumType.area;
+                    }
 
                     exportInfo.Warning = Resources.warningZeroThickness;
                 }
@@ -191,7 +194,8 @@ namespace ObdaTo.Helpers
 
         /// <summary>
         /// Builds one entry per layer whose material matches. The first entry reuses exportInfo and
-        /// later ones are copies of it, so every layer starts from the same base values.
+        /// later ones are copies of it as it came in, so every layer starts from the same base
+        /// values.
         /// </summary>
         public static IEnumerable<MaterialInfo> CreateSplittedMaterial(CompoundStructure compoundStructure, MaterialInfo exportInfo,
             MaterialBase.UnitTypes thicknessUnit, Material material, Element element, IEnumerable<PropertyModel> properties, MaterialModel materialModel)
@@ -204,12 +208,13 @@ namespace ObdaTo.Helpers
             List<MaterialInfo> resultList = new List<MaterialInfo>();
 
             var layers = compoundStructure.GetLayers().Where(l => l.MaterialId.IntegerValue == material.Id.IntegerValue).ToList();
+            MaterialInfo baseInfo = new MaterialInfo(exportInfo);
             MaterialInfo ei = exportInfo;
             for (int i = 0; i < layers.Count; i++)
             {
                 if (i != 0)
                 {
-                    ei = new MaterialInfo(exportInfo);
+                    ei = new MaterialInfo(baseInfo);
                 }
 
                 var thickness = layers[i].Width;
