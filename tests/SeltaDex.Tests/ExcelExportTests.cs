@@ -62,10 +62,10 @@ namespace SeltaDex.Tests
 
             Assert.Equal("success", result);
             var rows = ReadSheet(SheetPath("2020", "takeoff"));
-            Assert.Equal(new[] { "CLASS", "MATERIAL", "QUANTITY", "QTY_TYPE", "THICKNESS_IN", "THICKNESS_MM", "STRUCTURAL", "AREA_M2", "VOLUME_M3 ", "COMMENT", "CATEGORY", "costPerUnit", "serviceLife", "OCLID", "SOLIDITY", "specialRuleId", "specialRuleShare", "WARNINGS", "FIRE RATING", "MARK" }, rows[0].Keys);
+            Assert.Equal(new[] { "CLASS", "MATERIAL", "QUANTITY", "QTY_TYPE", "THICKNESS_IN", "THICKNESS_MM", "STRUCTURAL", "AREA_M2", "VOLUME_M3", "COMMENT", "CATEGORY", "costPerUnit", "serviceLife", "OCLID", "SOLIDITY", "specialRuleId", "specialRuleShare", "WARNINGS", "FIRE RATING", "MARK" }, rows[0].Keys);
             var c = rows[0];
             Assert.Equal(0.8, c["QUANTITY"].NumericCellValue, 6);
-            Assert.Equal(0.8, c["VOLUME_M3 "].NumericCellValue, 6);
+            Assert.Equal(0.8, c["VOLUME_M3"].NumericCellValue, 6);
             Assert.Equal(7.9, c["THICKNESS_IN"].NumericCellValue);
             Assert.Equal(200, c["THICKNESS_MM"].NumericCellValue);
             Assert.Equal("Solidity 40%", c["COMMENT"].StringCellValue);
@@ -79,7 +79,7 @@ namespace SeltaDex.Tests
             Assert.Equal(CellType.Blank, c["FIRE RATING"].CellType);
             var s = rows[1];
             Assert.Equal(10, s["QUANTITY"].NumericCellValue);
-            Assert.Equal(1, s["VOLUME_M3 "].NumericCellValue, 6);
+            Assert.Equal(1, s["VOLUME_M3"].NumericCellValue, 6);
             Assert.Equal("beam; solidity 50%", s["COMMENT"].StringCellValue);
             Assert.Equal(CellType.Blank, s["costPerUnit"].CellType);
             Assert.Equal(CellType.Blank, s["specialRuleShare"].CellType);
@@ -94,10 +94,10 @@ namespace SeltaDex.Tests
             Assert.Equal("success", new ExcelExport().FillSheet("plain", new List<MaterialInfo> { brick }, "2019", new string[0], UnitTypes.In));
 
             var row = ReadSheet(SheetPath("2019", "plain")).Single();
-            Assert.Equal(new[] { "CLASS", "MATERIAL", "QUANTITY", "QTY_TYPE", "THICKNESS_IN", "THICKNESS_MM", "STRUCTURAL", "AREA_M2", "VOLUME_M3 ", "COMMENT", "CATEGORY", "OCLID", "SOLIDITY" }, row.Keys);
+            Assert.Equal(new[] { "CLASS", "MATERIAL", "QUANTITY", "QTY_TYPE", "THICKNESS_IN", "THICKNESS_MM", "STRUCTURAL", "AREA_M2", "VOLUME_M3", "COMMENT", "CATEGORY", "OCLID", "SOLIDITY" }, row.Keys);
             Assert.Equal(200, row["THICKNESS_IN"].NumericCellValue);
             Assert.Equal(7.9, row["THICKNESS_MM"].NumericCellValue);
-            Assert.Equal(2, row["VOLUME_M3 "].NumericCellValue);
+            Assert.Equal(2, row["VOLUME_M3"].NumericCellValue);
             Assert.Equal(CellType.Blank, row["SOLIDITY"].CellType);
         }
 

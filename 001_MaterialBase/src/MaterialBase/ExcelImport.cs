@@ -20,6 +20,7 @@ namespace MaterialBase
             using (MemoryStream streamInMemory = new MemoryStream())
             {
                 stream.CopyTo(streamInMemory);
+                streamInMemory.Position = 0;
 
                 HSSFWorkbook workBook = new HSSFWorkbook(streamInMemory);
                 ISheet worksheet = workBook.GetSheetAt(0);
@@ -48,30 +49,33 @@ namespace MaterialBase
                 for (int i = 1; i < worksheet.LastRowNum + 1; ++i)
                 {
                     IRow dataRow = worksheet.GetRow(i);
+                    // A row with nothing in it is not stored in the sheet.
+                    if (dataRow == null)
+                    {
+                        continue;
+                    }
 
                     CalculationResult calculationResult = new CalculationResult();
 
-                    // Required columns are indexed directly and must exist. Positions index the
-                    // row's Cells list, which holds only existing cells, so they match column
-                    // numbers only while no earlier cell is absent.
-                    calculationResult.Class = GetStringResult(dataRow.Cells[classIndex]);
-                    calculationResult.IFCMaterial = GetStringResult(dataRow.Cells[ifcIndex]);
-                    calculationResult.ResultStatus = GetStringResult(dataRow.Cells[statusIndex]);
-                    calculationResult.ResultAbsolute = GetNumericResult(dataRow.Cells[absoluteIndex]);
-                    calculationResult.ResultByVolume = GetNumericResult(dataRow.Cells[byVolumeIndex]);
-                    calculationResult.IdData = GetStringResult(dataRow.Cells[idIndex]);
-                    calculationResult.DataLabel = GetStringResult(dataRow.Cells[labelIndex]);
-                    // For optional columns, an index of 0 or below, including -1 for a missing
-                    // header, yields the default.
-                    calculationResult.IntensityQuintile = GetNumericResult(dataRow.Cells, intensityQuintileIndex);
-                    calculationResult.AbsoluteShareQuintile = GetNumericResult(dataRow.Cells, absoluteShareQuintileIndex);
-                    calculationResult.Warning = GetStringResult(dataRow.Cells, warningIndex);
-                    var needValidThickness = GetStringResult(dataRow.Cells, thicknessIndex);
+                    // Required columns are read by column number and must exist: a missing header
+                    // (-1) throws. A cell that is not there reads as blank.
+                    calculationResult.Class = GetStringResult(dataRow.GetCell(classIndex, MissingCellPolicy.CREATE_NULL_AS_BLANK));
+                    calculationResult.IFCMaterial = GetStringResult(dataRow.GetCell(ifcIndex, MissingCellPolicy.CREATE_NULL_AS_BLANK));
+                    calculationResult.ResultStatus = GetStringResult(dataRow.GetCell(statusIndex, MissingCellPolicy.CREATE_NULL_AS_BLANK));
+                    calculationResult.ResultAbsolute = GetNumericResult(dataRow.GetCell(absoluteIndex, MissingCellPolicy.CREATE_NULL_AS_BLANK));
+                    calculationResult.ResultByVolume = GetNumericResult(dataRow.GetCell(byVolumeIndex, MissingCellPolicy.CREATE_NULL_AS_BLANK));
+                    calculationResult.IdData = GetStringResult(dataRow.GetCell(idIndex, MissingCellPolicy.CREATE_NULL_AS_BLANK));
+                    calculationResult.DataLabel = GetStringResult(dataRow.GetCell(labelIndex, MissingCellPolicy.CREATE_NULL_AS_BLANK));
+                    // For optional columns, -1 for a missing header yields the default.
+                    calculationResult.IntensityQuintile = GetNumericResult(dataRow, intensityQuintileIndex);
+                    calculationResult.AbsoluteShareQuintile = GetNumericResult(dataRow, absoluteShareQuintileIndex);
+                    calculationResult.Warning = GetStringResult(dataRow, warningIndex);
+                    var needValidThickness = GetStringResult(dataRow, thicknessIndex);
                     double numericThickness = 0;
-                    // Only text cells are read, so the flag is true only for text that parses to a
+                    // The flag is true for a nonzero number cell, or for text that parses to a
                     // nonzero number in the current culture.
                     double.TryParse(needValidThickness, out numericThickness);
-                    calculationResult.IsValidThickness = (numericThickness!=0)? true : false;
+                    calculationResult.IsValidThickness = (numericThickness!=0 || GetNumericResult(dataRow, thicknessIndex)!=0)? true : false;
                     sum += calculationResult.ResultAbsolute;
                     calculationResults.Add(calculationResult);
                 }
@@ -81,8 +85,9 @@ namespace MaterialBase
                     calculationResults.ForEach(r => { r.PercentOfTotal = Math.Round(r.ResultAbsolute * 100 / sum, 1); });
                 }
                 // The last row takes whatever brings the shares to 100, absorbing rounding.
-                // Example: three equal rows give 33.3, 33.3 and 33.4.
-                if (calculationResults.Count > 1)
+                // Example: three equal rows give 33.3, 33.3 and 33.4. With a zero total every
+                // share stays 0.
+                if (sum > 0 && calculationResults.Count > 1)
                 {
                     calculationResults.Last().PercentOfTotal = 100 - calculationResults.Take(calculationResults.Count - 1).Sum(r => r.PercentOfTotal);
                 }
@@ -129,12 +134,19 @@ namespace MaterialBase
                 for (int i = 1; i < worksheet.LastRowNum + 1; ++i)
                 {
                     IRow dataRow = worksheet.GetRow(i);
+                    // A row with nothing in it is not stored in the sheet.
+                    if (dataRow == null)
+                    {
+                        continue;
+                    }
+
                     CalculationResult2 result = new CalculationResult2();
                     for (int j = 0; j < dataRow.Cells.Count; ++j)
                     {
-                        // Keys are the header at the same Cells position. Duplicate header texts
-                        // make Add throw, and so does a row with more cells than the header.
-                        result.Values.Add(headerNames[j], GetResult(dataRow.Cells[j]));
+                        // Keys are the header of the cell's column, and a cell that is not there
+                        // adds no key. Duplicate header texts make Add throw, and so does a cell
+                        // past the header.
+                        result.Values.Add(headerNames[dataRow.Cells[j].ColumnIndex], GetResult(dataRow.Cells[j]));
                     }
                     results.Add(result);
                 }
@@ -154,11 +166,11 @@ namespace MaterialBase
             return 0;
         }
 
-        private static double GetNumericResult(List<ICell> cells, int index)
+        private static double GetNumericResult(IRow row, int index)
         {
-            if (index > 0)
+            if (index >= 0)
             {
-                var cell = cells[index];
+                var cell = row.GetCell(index, MissingCellPolicy.CREATE_NULL_AS_BLANK);
                 if (cell.CellType == CellType.Numeric)
                 {
                     return cell.NumericCellValue;
@@ -180,11 +192,11 @@ namespace MaterialBase
             return string.Empty;
         }
 
-        private static string GetStringResult(List<ICell> cells, int index)
+        private static string GetStringResult(IRow row, int index)
         {
-            if (index > 0)
+            if (index >= 0)
             {
-                var cell = cells[index];
+                var cell = row.GetCell(index, MissingCellPolicy.CREATE_NULL_AS_BLANK);
                 if (cell.CellType == CellType.String)
                 {
                     return cell.StringCellValue;

@@ -117,7 +117,7 @@ namespace ObdaTo
                     row.GetCell(j++).SetCellValue("STRUCTURAL");
                     row.GetCell(j++).SetCellValue("AREA_M2");
                     var volumeColumn = j;
-                    row.GetCell(j++).SetCellValue("VOLUME_M3 ");
+                    row.GetCell(j++).SetCellValue("VOLUME_M3");
                     var commentColumnIndex = j;
                     row.GetCell(j++).SetCellValue("COMMENT");
                     row.GetCell(j++).SetCellValue("CATEGORY");

@@ -158,6 +158,7 @@ namespace ObdaTo
             clone.quantity = quantity;
             clone.structural = structural;
             clone.thikness = thikness;
+            clone.thiknessIn = thiknessIn;
             clone.unit = unit;
             clone.UnitType = UnitType;
             clone.AnnualMaintanceCost = AnnualMaintanceCost;
@@ -170,6 +171,8 @@ namespace ObdaTo
             clone.SpecificationValue = SpecificationValue;
             clone.MaterialId = MaterialId;
             clone.CategorylId = CategorylId;
+            clone.Warning = Warning;
+            clone.IsValidThickness = IsValidThickness;
 
             foreach (var pair in extraInfo)
             {
