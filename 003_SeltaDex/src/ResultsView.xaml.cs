@@ -234,8 +234,8 @@ namespace SeltaDex
         }
 
         /// <summary>
-        /// Rows whose "% of total" is "-" are left out. Any other value is cast directly to double,
-        /// so it must be a boxed double.
+        /// Subtotal rows and rows whose "% of total" is "-" are left out. Any other value is cast
+        /// directly to double, so it must be a boxed double.
         /// </summary>
         private void FilterImpactItems(int filterCarbonData)
         {
@@ -243,7 +243,7 @@ namespace SeltaDex
             foreach (Record item in this.dataGrid.Items)
             {
                 var property = item.Properties.FirstOrDefault(propert => propert.Name.Equals("% of total"));
-                if (property != null)
+                if (property != null && !item.IsSummary)
                 {
                     if (!property.Value.Equals("-"))
                     {
