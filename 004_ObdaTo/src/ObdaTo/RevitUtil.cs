@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using SeltaDex;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading.Tasks;
 using SeltaDex.Models;
 using ObdaTo.Helpers;
 using SeltaDex.Utilities;
