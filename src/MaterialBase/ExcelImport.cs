@@ -75,7 +75,7 @@ namespace MaterialBase
                     // The flag is true for a nonzero number cell, or for text that parses to a
                     // nonzero number in the current culture.
                     double.TryParse(needValidThickness, out numericThickness);
-                    calculationResult.IsValidThickness = (numericThickness!=0 || GetNumericResult(dataRow, thicknessIndex)!=0)? true : false;
+                    calculationResult.IsValidThickness = numericThickness != 0 || GetNumericResult(dataRow, thicknessIndex) != 0;
                     sum += calculationResult.ResultAbsolute;
                     calculationResults.Add(calculationResult);
                 }

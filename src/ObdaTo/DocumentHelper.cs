@@ -52,7 +52,7 @@ namespace ObdaTo
                 throw new ArgumentNullException("document is null");
             }
 
-            return (IEnumerable<Element>)new FilteredElementCollector(document)
+            return new FilteredElementCollector(document)
                 .WhereElementIsNotElementType().ToElements()
                 .Where(element => element.Category != null
                 && (int)category == element.Category.Id.IntegerValue);
@@ -95,7 +95,7 @@ namespace ObdaTo
 
             // ToElements materializes every non-type element before filtering, so cost grows with
             // model size.
-            return (IEnumerable<Element>)new FilteredElementCollector(document)
+            return new FilteredElementCollector(document)
                 .WhereElementIsNotElementType().ToElements()
                 .Where(element => element.Category != null 
                 && (int)category == element.Category.Id.IntegerValue

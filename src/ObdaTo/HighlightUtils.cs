@@ -27,10 +27,8 @@ namespace ObdaTo
                 // change joins it.
                 if (!uiDocument.Document.IsModifiable)
                     transaction.Start();
-                
-                var temporaryViewMode = TemporaryViewMode.TemporaryHideIsolate;
-                
-                ActiveView.DisableTemporaryViewMode(temporaryViewMode);
+
+                ActiveView.DisableTemporaryViewMode(TemporaryViewMode.TemporaryHideIsolate);
                 
                 // Commits only what this block started, leaving an outer transaction to its owner.
                 if (transaction.GetStatus() == TransactionStatus.Started)
@@ -59,10 +57,8 @@ namespace ObdaTo
             {
                 if (!uiDocument.Document.IsModifiable)
                     transaction.Start();
-                
-                var temporaryViewMode = TemporaryViewMode.TemporaryHideIsolate;
-                
-                ActiveView.DisableTemporaryViewMode(temporaryViewMode);
+
+                ActiveView.DisableTemporaryViewMode(TemporaryViewMode.TemporaryHideIsolate);
                 
                 if (transaction.GetStatus() == TransactionStatus.Started)
                     transaction.Commit();

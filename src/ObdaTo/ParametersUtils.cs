@@ -164,9 +164,7 @@ namespace ObdaTo
                     case StorageType.Double:
                         if (parameter.HasValue)
                         {
-                            double d = parameter.AsDouble();
-
-                            returnValue = d;
+                            returnValue = parameter.AsDouble();
                         }
                         else
                         {
@@ -547,7 +545,7 @@ namespace ObdaTo
 
             if (elementType == null) return null;
 
-            Parameter param = elementType.GetParameters(parameterDescripion.Name).OfType<Parameter>()
+            Parameter param = elementType.GetParameters(parameterDescripion.Name)
                 .FirstOrDefault(p => p.IsShared && p.GUID == parameterDescripion.Guid);
 
             if (param == null) return null;

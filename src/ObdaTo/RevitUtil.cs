@@ -533,8 +533,7 @@ namespace ObdaTo
 
                 // A phase is listed only if some non-type element in the host is new or existing
                 // in it.
-                ElementPhaseStatusFilter filter = new ElementPhaseStatusFilter(phase.Id, new List<ElementOnPhaseStatus>() { ElementOnPhaseStatus.New, ElementOnPhaseStatus.Existing }
-                        ) as ElementPhaseStatusFilter;
+                ElementPhaseStatusFilter filter = new ElementPhaseStatusFilter(phase.Id, new List<ElementOnPhaseStatus>() { ElementOnPhaseStatus.New, ElementOnPhaseStatus.Existing });
 
                 var result = collector.WhereElementIsNotElementType().WherePasses(filter).ToElements().ToList();
 
@@ -621,20 +620,17 @@ namespace ObdaTo
 
                 if (solidites.ContainsKey(key) && solidites[key] != null)
                 {
-                    double solidity = Convert.ToDouble(solidites[key]);
-                    materialModel.Solidity = solidity;
+                    materialModel.Solidity = Convert.ToDouble(solidites[key]);
                 }
 
                 if (unitCosts.ContainsKey(key) && unitCosts[key] != null)
                 {
-                    double unitCost = Convert.ToDouble(unitCosts[key]);
-                    materialModel.UnitCost = unitCost;
+                    materialModel.UnitCost = Convert.ToDouble(unitCosts[key]);
                 }
 
                 if (serviceLives.ContainsKey(key) && serviceLives[key] != null)
                 {
-                    double serviceLife = Convert.ToDouble(serviceLives[key]);
-                    materialModel.ServiceLife = serviceLife;
+                    materialModel.ServiceLife = Convert.ToDouble(serviceLives[key]);
                 }
 
                 materialModel.ResourceId = resourceId;
@@ -777,8 +773,7 @@ namespace ObdaTo
             // added whatever their phase.
             if (!phaseId.Equals(ElementId.InvalidElementId))
             {
-                ElementPhaseStatusFilter filter = new ElementPhaseStatusFilter(phaseId, new List<ElementOnPhaseStatus>() { ElementOnPhaseStatus.New, ElementOnPhaseStatus.Existing }
-                ) as ElementPhaseStatusFilter;
+                ElementPhaseStatusFilter filter = new ElementPhaseStatusFilter(phaseId, new List<ElementOnPhaseStatus>() { ElementOnPhaseStatus.New, ElementOnPhaseStatus.Existing });
 
                 result = collection.WhereElementIsNotElementType().WherePasses(filter).ToElements().ToList();
             }

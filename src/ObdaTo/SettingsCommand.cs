@@ -163,8 +163,7 @@ namespace ObdaTo
                     // The path must match where FillSheet writes the workbook: the
                     // per-Revit-version add-in folder under the roaming application data.
                     string targetPath = System.Environment.ExpandEnvironmentVariables("%Appdata%") + "\\Autodesk\\Revit\\Addins\\" + application.VersionNumber.ToString() + "\\SeltaDex\\" + fileName + ".xlsx";
-                    string sourcePath = targetPath;
-                    HttpTask.CallFileUpload(sourcePath, true, pluginVersion);
+                    HttpTask.CallFileUpload(targetPath, true, pluginVersion);
                     Stream stream = HttpTask.GetResultsHttpTask(targetPath, fileName + ".xlsx", application.VersionNumber.ToString(), pluginVersion);
                     // A null stream means no results were returned; the progress bar is still
                     // hidden below.
@@ -191,7 +190,7 @@ namespace ObdaTo
                             // A material with no returned row, or whose first row is IGNORED,
                             // still gets a placeholder record with dashes so it remains visible in
                             // the results list.
-                            if (!calculatedMaterial.Any() || (calculatedMatetialFirst != null && calculatedMaterial.FirstOrDefault().ResultStatus.Equals("IGNORED")))
+                            if (!calculatedMaterial.Any() || (calculatedMatetialFirst != null && calculatedMatetialFirst.ResultStatus.Equals("IGNORED")))
                             {
                                 Record record = new Record(string.Empty, string.Empty, material.MaterialId,material.CategorylId, false, material.IsValidThickness);
                                 record.Properties.Add(new Property("Material", material.Material));
@@ -203,7 +202,7 @@ namespace ObdaTo
                                 record.Properties.Add(new Property("Carbon Impact quintile (1-highest)", "-"));
                                 // The warning of an ignored result is still shown; a material with
                                 // no result at all shows a dash.
-                                record.Properties.Add(new Property("Warning", calculatedMatetialFirst==null? "-": calculatedMaterial.FirstOrDefault().Warning));
+                                record.Properties.Add(new Property("Warning", calculatedMatetialFirst==null? "-": calculatedMatetialFirst.Warning));
                                 records.Add(record);
                             }
                             else 
@@ -261,8 +260,7 @@ namespace ObdaTo
                 }
                 else
                 {
-                    string mssg = "no connection to url: " + readConfig.getConfigByKey("material_details");
-                    TaskDialog.Show("SeltaDex", mssg);
+                    TaskDialog.Show("SeltaDex", "no connection to url: " + readConfig.getConfigByKey("material_details"));
                 }
             }
             else
@@ -302,22 +300,19 @@ namespace ObdaTo
                             // proceeds.
                             if(!checkFileSize(targetPath))
                             {
-                                string filesizemssg = readConfig.getConfigByKey("err_excelsize");
-                                TaskDialog.Show("SeltaDex", filesizemssg);
+                                TaskDialog.Show("SeltaDex", readConfig.getConfigByKey("err_excelsize"));
                             }
-                            string sourcePath = System.Environment.ExpandEnvironmentVariables("%Appdata%") + "\\Autodesk\\Revit\\Addins\\" + application.VersionNumber.ToString() + "\\SeltaDex\\" + fileName + ".xlsx";
-                            string result = HttpTask.startHttpTask(sourcePath, fileName + ".xlsx", application.VersionNumber.ToString(), pluginVersion);
+                            string result = HttpTask.startHttpTask(targetPath, fileName + ".xlsx", application.VersionNumber.ToString(), pluginVersion);
                             if (result != "success")
                             {
-                                TaskDialog dlg2 = new TaskDialog("Failed to Automatically Send Data");
-                                dlg2.MainContent = result;
-                                dlg2.Show();
+                                TaskDialog dialog = new TaskDialog("Failed to Automatically Send Data");
+                                dialog.MainContent = result;
+                                dialog.Show();
                             }
                         }
                         else
                         {
-                            string mssg = "no connection to url: " + readConfig.getConfigByKey("browser_url");
-                            TaskDialog.Show("SeltaDex", mssg);
+                            TaskDialog.Show("SeltaDex", "no connection to url: " + readConfig.getConfigByKey("browser_url"));
                         }
                     }
                     else
@@ -327,14 +322,12 @@ namespace ObdaTo
                 }
                 else
                 {
-                    string mssg2 = readConfig.getConfigByKey("err_excel");
-                    TaskDialog.Show("SeltaDex", mssg2 + " " + createExcelResult);
+                    TaskDialog.Show("SeltaDex", readConfig.getConfigByKey("err_excel") + " " + createExcelResult);
                 }
             }
             else
             {
-                string mssg3 = readConfig.getConfigByKey("err_nomaterialfound");
-                TaskDialog.Show("SeltaDex", mssg3);
+                TaskDialog.Show("SeltaDex", readConfig.getConfigByKey("err_nomaterialfound"));
             }
 
             mainDialog.HideProgressBar();
@@ -458,8 +451,7 @@ namespace ObdaTo
                     }
                     else
                     {
-                        string mssg = "no connection to url: " + readConfig.getConfigByKey("app_url");
-                        TaskDialog.Show("SeltaDex", mssg);
+                        TaskDialog.Show("SeltaDex", "no connection to url: " + readConfig.getConfigByKey("app_url"));
                     }
                     
                 }

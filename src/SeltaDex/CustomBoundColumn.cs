@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using System.Windows.Media;
 
 namespace SeltaDex
 {
@@ -18,9 +17,6 @@ namespace SeltaDex
 
             ContentControl cc = new ContentControl();
 
-            var i = VisualTreeHelper.GetParent(cell);
-
-            
             // TemplateName must resolve from the cell's resources upward, or FindResource throws
             // when the cell is generated.
             cc.ContentTemplate = (DataTemplate)cell.FindResource(TemplateName);

@@ -387,7 +387,6 @@ namespace ObdaTo.Helpers
         private static string GetParameterValue(PropertyModel property, Material material, Element element, Element elementType,
             bool convertToProjectUnits)
         {
-            var parameterValue = string.Empty;
             switch (property.ParameterType)
             {
                 case ParameterTypes.None:
@@ -426,7 +425,7 @@ namespace ObdaTo.Helpers
                     return string.Empty;
             }
 
-            return parameterValue;
+            return string.Empty;
         }
 
         /// <summary>
