@@ -221,7 +221,7 @@ namespace ObdaTo
 
             // The parameter is offered to every category in the document; only those that allow
             // bound parameters end up in the binding.
-            AddSharedProjectParameter(doc, paramGuid, ParameterType.Text, paramName, "SeltaDex - custom parameter",
+            AddSharedProjectParameter(doc, paramGuid, ParameterType.Text, paramName, Constants.PARAMETERS_DESC,
                                       true, true, doc.Settings.Categories);
         }
 
@@ -261,7 +261,7 @@ namespace ObdaTo
                 // shared parameter file is never written to. Both it and the empty file created
                 // by GetTempFileName are deleted.
                 string tempName = System.IO.Path.GetTempFileName();
-                string tempFile = tempName + ".txt";
+                string tempFile = tempName + Constants.TXT_EXTENSION;
                 using (System.IO.File.Create(tempFile)) { }
                 // The application-wide shared parameter file is swapped here. The finally block
                 // restores it, but the throws before the try leave it pointing at the temp file.
@@ -274,12 +274,12 @@ namespace ObdaTo
                     throw new Exception("Failed to create shared parameter file.");
                 }
 
-                DefinitionGroup definitionGroup = definitionFile.Groups["SeltaDex - parameters"];
+                DefinitionGroup definitionGroup = definitionFile.Groups[Constants.PARAMETERS_GROUP];
 
                 // If no DefinitionGroup for this category exists yet create it
                 if (definitionGroup == null)
                 {
-                    definitionGroup = definitionFile.Groups.Create("SeltaDex - parameters");
+                    definitionGroup = definitionFile.Groups.Create(Constants.PARAMETERS_GROUP);
                 }
 
                 if (definitionGroup == null)
@@ -376,7 +376,7 @@ namespace ObdaTo
                 string originalFile = app.SharedParametersFilename;
 
                 string tempName = System.IO.Path.GetTempFileName();
-                string tempFile = tempName + ".txt";
+                string tempFile = tempName + Constants.TXT_EXTENSION;
                 using (System.IO.File.Create(tempFile)) { }
                 app.SharedParametersFilename = tempFile;
 
@@ -387,12 +387,12 @@ namespace ObdaTo
                     throw new Exception("Failed to create shared parameter file.");
                 }
 
-                DefinitionGroup definitionGroup = definitionFile.Groups["SeltaDex - parameters"];
+                DefinitionGroup definitionGroup = definitionFile.Groups[Constants.PARAMETERS_GROUP];
 
                 // If no DefinitionGroup for this category exists yet create it
                 if (definitionGroup == null)
                 {
-                    definitionGroup = definitionFile.Groups.Create("SeltaDex - parameters");
+                    definitionGroup = definitionFile.Groups.Create(Constants.PARAMETERS_GROUP);
                 }
 
                 if (definitionGroup == null)

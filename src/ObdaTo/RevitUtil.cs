@@ -681,13 +681,13 @@ namespace ObdaTo
                 return new Dictionary<string, object>();
             }
 
-            foreach (var line in value.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (var line in value.Split(new string[] { Constants.ENTER }, StringSplitOptions.RemoveEmptyEntries))
             {
                 // Empty parts are removed before counting, so a line is kept only if it yields
                 // exactly two non-empty parts. "Steel:" yields one part and "A:B:C" yields three,
                 // so both lines are dropped. A name or value containing ':' therefore never
                 // round-trips.
-                var strs = line.Split(new string[] { ":" }, StringSplitOptions.RemoveEmptyEntries);
+                var strs = line.Split(new string[] { Constants.COLON }, StringSplitOptions.RemoveEmptyEntries);
 
                 if (strs.Count() == 2)
                 {

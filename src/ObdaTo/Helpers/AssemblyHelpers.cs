@@ -22,7 +22,7 @@ namespace ObdaTo.Helpers
             var buffer = new byte[2048];
 
             using (var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
-                stream.Read(buffer, 0, 2048);
+                stream.Read(buffer, 0, buffer.Length);
 
             var headerPos = BitConverter.ToInt32(buffer, PeHeaderOffset);
             // The timestamp is a signed 32-bit count of seconds since the Unix epoch.

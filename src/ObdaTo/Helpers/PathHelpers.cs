@@ -15,7 +15,7 @@ namespace ObdaTo.Helpers
             var ret = fileName;
             foreach (var rch in Constants.RESERVED_CHARACTERS)
             {
-                ret = ret.Replace(rch, '_');
+                ret = ret.Replace(rch, Constants.CHARACTER_REPLACE_RESERVED);
             }
 
             return ret;
