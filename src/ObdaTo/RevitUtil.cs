@@ -292,10 +292,10 @@ namespace ObdaTo
                 if (linkType != null && linkType.GetParentId() == ElementId.InvalidElementId && !linkDocument.LinkedDocuments.Any(d => d.RevitLinkType.IntegerValue == revitLinkTypeId.IntegerValue))
                 {
                     // The loaded state is read when the tree is built and stays cached with it.
-                    SeltaDex.LinkDocument docCategory = new SeltaDex.LinkDocument(linkType.Name, RevitLinkType.IsLoaded(document, revitLinkTypeId));
-                    docCategory.RevitLinkType = revitLinkTypeId;
-                    linkDocument.LinkedDocuments.Add(docCategory);
-                    this.GetChilds(document, linkType.GetChildIds(), docCategory);
+                    SeltaDex.LinkDocument childDocument = new SeltaDex.LinkDocument(linkType.Name, RevitLinkType.IsLoaded(document, revitLinkTypeId));
+                    childDocument.RevitLinkType = revitLinkTypeId;
+                    linkDocument.LinkedDocuments.Add(childDocument);
+                    this.GetChilds(document, linkType.GetChildIds(), childDocument);
                 }
             }
 
@@ -687,16 +687,16 @@ namespace ObdaTo
                 // exactly two non-empty parts. "Steel:" yields one part and "A:B:C" yields three,
                 // so both lines are dropped. A name or value containing ':' therefore never
                 // round-trips.
-                var strs = line.Split(new string[] { Constants.COLON }, StringSplitOptions.RemoveEmptyEntries);
+                var parts = line.Split(new string[] { Constants.COLON }, StringSplitOptions.RemoveEmptyEntries);
 
-                if (strs.Count() == 2)
+                if (parts.Count() == 2)
                 {
-                    if (strs[0] != null)
+                    if (parts[0] != null)
                     {
                         // If a material name appears on several lines, the first one wins.
-                        if (!values.ContainsKey(strs[0]))
+                        if (!values.ContainsKey(parts[0]))
                         {
-                            values.Add(strs[0], strs[1]);
+                            values.Add(parts[0], parts[1]);
                         }
                     }
                 }
@@ -820,10 +820,10 @@ namespace ObdaTo
             foreach (ElementId revitLinkTypeId in typeIds)
             {
                 RevitLinkType linkType = document.GetElement(revitLinkTypeId) as RevitLinkType;
-                SeltaDex.LinkDocument docCategory = new SeltaDex.LinkDocument(linkType.Name, RevitLinkType.IsLoaded(document, revitLinkTypeId));
-                parent.LinkedDocuments.Add(docCategory);
-                docCategory.RevitLinkType = revitLinkTypeId;
-                this.GetChilds(document, linkType.GetChildIds(), docCategory);
+                SeltaDex.LinkDocument childDocument = new SeltaDex.LinkDocument(linkType.Name, RevitLinkType.IsLoaded(document, revitLinkTypeId));
+                parent.LinkedDocuments.Add(childDocument);
+                childDocument.RevitLinkType = revitLinkTypeId;
+                this.GetChilds(document, linkType.GetChildIds(), childDocument);
             }
         }
 

@@ -54,9 +54,9 @@ namespace ObdaTo
 
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            var uidoc = commandData.Application;
-            uiDocument = uidoc.ActiveUIDocument;
-            application = uidoc.Application;
+            var uiApplication = commandData.Application;
+            uiDocument = uiApplication.ActiveUIDocument;
+            application = uiApplication.Application;
             document = uiDocument.Document;
 
             // Shared state from a previous run is cleared before the dialog is built around it.
@@ -71,14 +71,14 @@ namespace ObdaTo
                 documentTitle = commandData.Application.ActiveUIDocument.Document.Title;
             // Version and build date come from the panel assembly when it is loaded, otherwise
             // from this assembly.
-            var _assembly = AssemblyHelpers.GetAssemblyByName("MaterialExportAddinPanel");
-            if (_assembly == null)
-                _assembly = Assembly.GetExecutingAssembly();
-            FileVersionInfo info = FileVersionInfo.GetVersionInfo(_assembly.Location);
+            var assembly = AssemblyHelpers.GetAssemblyByName("MaterialExportAddinPanel");
+            if (assembly == null)
+                assembly = Assembly.GetExecutingAssembly();
+            FileVersionInfo info = FileVersionInfo.GetVersionInfo(assembly.Location);
             pluginVersion = info.FileVersion;
-            mainDialog.Title = $"SeltaDex Revit plugin version {pluginVersion}, build dated {AssemblyHelpers.GetLinkerTime(_assembly).ToShortDateString()} - \"{documentTitle}\"";
+            mainDialog.Title = $"SeltaDex Revit plugin version {pluginVersion}, build dated {AssemblyHelpers.GetLinkerTime(assembly).ToShortDateString()} - \"{documentTitle}\"";
 
-            mainDialog.OnExecute += SettingsDialog_OnExecute;
+            mainDialog.OnExecute += MainDialog_OnExecute;
             mainDialog.OnGetResults += MainDialog_OnGetResults;
             mainDialog.OnIsolateMaterial += MainDialog_OnIsolateMaterial;
 
@@ -269,7 +269,7 @@ namespace ObdaTo
             }           
         }
 
-        private void SettingsDialog_OnExecute(object sender, ExecuteEventArgs e)
+        private void MainDialog_OnExecute(object sender, ExecuteEventArgs e)
         {
             List<MaterialInfo> materialsInfo = new List<MaterialInfo>();
             ProjectInfo projectInfo = document.ProjectInformation;
@@ -393,27 +393,27 @@ namespace ObdaTo
                             // thickness is zeroed because a summed row has no single thickness.
                             if (materialInfo.Any() && materialModel.Unit == SeltaDex.Enumerations.Units.count)
                             {
-                                MaterialInfo squareMaterialInfo = null;
+                                MaterialInfo countMaterialInfo = null;
 
                                 // The first merged row reuses the first returned object and
                                 // overwrites its totals, so the objects from
                                 // GetMaterialInformation are modified in place.
                                 if (!quantityDict.ContainsKey(materialModel))
                                 {
-                                    squareMaterialInfo = materialInfo.First();
-                                    quantityDict.Add(materialModel, squareMaterialInfo);
-                                    squareMaterialInfo.Area = materialInfo.Sum(m => m.Area);
-                                    squareMaterialInfo.Volume = materialInfo.Sum(m => m.Volume);
-                                    squareMaterialInfo.Thikness = 0;
-                                    materialsInfo.Add(squareMaterialInfo);
-                                    squareMaterialInfo.Quantity = materialInfo.Count();
+                                    countMaterialInfo = materialInfo.First();
+                                    quantityDict.Add(materialModel, countMaterialInfo);
+                                    countMaterialInfo.Area = materialInfo.Sum(m => m.Area);
+                                    countMaterialInfo.Volume = materialInfo.Sum(m => m.Volume);
+                                    countMaterialInfo.Thikness = 0;
+                                    materialsInfo.Add(countMaterialInfo);
+                                    countMaterialInfo.Quantity = materialInfo.Count();
                                 }
                                 else
                                 {
-                                    squareMaterialInfo = quantityDict[materialModel];
-                                    squareMaterialInfo.Area += materialInfo.Sum(m => m.Area);
-                                    squareMaterialInfo.Volume += materialInfo.Sum(m => m.Volume);
-                                    squareMaterialInfo.Quantity += materialInfo.Count();
+                                    countMaterialInfo = quantityDict[materialModel];
+                                    countMaterialInfo.Area += materialInfo.Sum(m => m.Area);
+                                    countMaterialInfo.Volume += materialInfo.Sum(m => m.Volume);
+                                    countMaterialInfo.Quantity += materialInfo.Count();
                                 }
                             }
                             else

@@ -440,9 +440,9 @@ namespace SeltaDex
                     IsSummary = true,
                 };
 
-                foreach (Record groupzIterator in item.Items)
+                foreach (Record groupRecord in item.Items)
                 {
-                    foreach (Property property in groupzIterator.Properties)
+                    foreach (Property property in groupRecord.Properties)
                     {
                         this.AddPropertyToSummRecord(sumRecord, property);
                     }
@@ -484,16 +484,16 @@ namespace SeltaDex
             {
                 if (property.Name.Equals("tons CO₂e") || property.Name.Equals("% of total"))
                 {
-                    var resorderProperty = sumRecord.Properties.FirstOrDefault(p => p.Name == property.Name);
+                    var summaryProperty = sumRecord.Properties.FirstOrDefault(p => p.Name == property.Name);
 
-                    if (resorderProperty == null)
+                    if (summaryProperty == null)
                     {
-                        resorderProperty = new Property(property.Name, property.Value);
-                        sumRecord.Properties.Add(resorderProperty);
+                        summaryProperty = new Property(property.Name, property.Value);
+                        sumRecord.Properties.Add(summaryProperty);
                     }
                     else if (this.propertyName != property.Name)
                     {
-                        resorderProperty.ValueAsDouble += property.ValueAsDouble;
+                        summaryProperty.ValueAsDouble += property.ValueAsDouble;
                     }
 
                     if (this.propertyName == property.Name)
@@ -501,7 +501,7 @@ namespace SeltaDex
                         return;
                     }
 
-                    resorderProperty.Value = string.Format(SeltaDex.Properties.Resources.textSumFormat, resorderProperty.ValueAsDouble);
+                    summaryProperty.Value = string.Format(SeltaDex.Properties.Resources.textSumFormat, summaryProperty.ValueAsDouble);
                     return;
                 }
             }

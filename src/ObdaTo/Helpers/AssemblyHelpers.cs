@@ -27,11 +27,11 @@ namespace ObdaTo.Helpers
             var headerPos = BitConverter.ToInt32(buffer, PeHeaderOffset);
             // The timestamp is a signed 32-bit count of seconds since the Unix epoch.
             var secondsSince1970 = BitConverter.ToInt32(buffer, headerPos + LinkerTimestampOffset);
-            var utcDateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            var localDateTime = utcDateTime.AddSeconds(secondsSince1970);
+            var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            var linkerTimeUtc = epoch.AddSeconds(secondsSince1970);
             var timeZoneInfo = target ?? TimeZoneInfo.Local;
 
-            return TimeZoneInfo.ConvertTimeFromUtc(localDateTime, timeZoneInfo);
+            return TimeZoneInfo.ConvertTimeFromUtc(linkerTimeUtc, timeZoneInfo);
         }
 
         /// <summary>

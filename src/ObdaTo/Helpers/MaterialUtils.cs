@@ -93,7 +93,7 @@ namespace ObdaTo.Helpers
                     var thickness = volume / area;
                     thickness = UnitUtils.ConvertToInternalUnits(thickness, DisplayUnitType.DUT_METERS);
                     int decimalPlaces = 0;
-                    double feet = 0;
+                    double inches = 0;
                     // Thikness holds the project's unit and ThiknessIn the other one; for
                     // inches Thikness takes the inch value and ThiknessIn the millimetre
                     // value. Inch values are rounded to 1 place above 0.4 and to 2 places
@@ -101,16 +101,16 @@ namespace ObdaTo.Helpers
                     switch (thicknessUnit)
                     {
                         case UnitTypes.In:
-                            feet = UnitUtils.ConvertFromInternalUnits(thickness, DisplayUnitType.DUT_DECIMAL_INCHES);
-                            decimalPlaces = feet > 0.4 ? 1 : 2;
-                            exportInfo.Thikness = Math.Round(feet, decimalPlaces);
+                            inches = UnitUtils.ConvertFromInternalUnits(thickness, DisplayUnitType.DUT_DECIMAL_INCHES);
+                            decimalPlaces = inches > 0.4 ? 1 : 2;
+                            exportInfo.Thikness = Math.Round(inches, decimalPlaces);
                             exportInfo.ThiknessIn = Math.Round(UnitUtils.ConvertFromInternalUnits(thickness, DisplayUnitType.DUT_MILLIMETERS), 1);
                             break;
                         case UnitTypes.MM:
-                            feet = UnitUtils.ConvertFromInternalUnits(thickness, DisplayUnitType.DUT_DECIMAL_INCHES);
-                            decimalPlaces = feet > 0.4 ? 1 : 2;
+                            inches = UnitUtils.ConvertFromInternalUnits(thickness, DisplayUnitType.DUT_DECIMAL_INCHES);
+                            decimalPlaces = inches > 0.4 ? 1 : 2;
                             exportInfo.Thikness = Math.Round(UnitUtils.ConvertFromInternalUnits(thickness, DisplayUnitType.DUT_MILLIMETERS), 1);
-                            exportInfo.ThiknessIn = Math.Round(feet, decimalPlaces);
+                            exportInfo.ThiknessIn = Math.Round(inches, decimalPlaces);
                             break;
                     }
                 }
@@ -219,20 +219,20 @@ namespace ObdaTo.Helpers
 
                 var thickness = layers[i].Width;
                 var decimalPlaces = 0;
-                var feet = 0.0;
+                var inches = 0.0;
                 switch (thicknessUnit)
                 {
                     case UnitTypes.In:
-                        feet = UnitUtils.ConvertFromInternalUnits(thickness, DisplayUnitType.DUT_DECIMAL_INCHES);
-                        decimalPlaces = feet > 0.4 ? 1 : 2;
-                        ei.Thikness = Math.Round(feet, decimalPlaces);
+                        inches = UnitUtils.ConvertFromInternalUnits(thickness, DisplayUnitType.DUT_DECIMAL_INCHES);
+                        decimalPlaces = inches > 0.4 ? 1 : 2;
+                        ei.Thikness = Math.Round(inches, decimalPlaces);
                         ei.ThiknessIn = Math.Round(UnitUtils.ConvertFromInternalUnits(thickness, DisplayUnitType.DUT_MILLIMETERS), 1);
                         break;
                     case UnitTypes.MM:
-                        feet = UnitUtils.ConvertFromInternalUnits(thickness, DisplayUnitType.DUT_DECIMAL_INCHES);
-                        decimalPlaces = feet > 0.4 ? 1 : 2;
+                        inches = UnitUtils.ConvertFromInternalUnits(thickness, DisplayUnitType.DUT_DECIMAL_INCHES);
+                        decimalPlaces = inches > 0.4 ? 1 : 2;
                         ei.Thikness = Math.Round(UnitUtils.ConvertFromInternalUnits(thickness, DisplayUnitType.DUT_MILLIMETERS), 1);
-                        ei.ThiknessIn = Math.Round(feet, decimalPlaces);
+                        ei.ThiknessIn = Math.Round(inches, decimalPlaces);
                         break;
                 }
 
@@ -461,10 +461,10 @@ namespace ObdaTo.Helpers
                 return string.Empty;
             }
 
-            var elemTypeParameters2 = elementType.GetParameters(propertyName);
-            if (elemTypeParameters2.Any())
+            var typeParameters = elementType.GetParameters(propertyName);
+            if (typeParameters.Any())
             {
-                return ParametersUtils.GetParameterValue(element, elemTypeParameters2.First(), convertToProjectUnits)?.ToString();
+                return ParametersUtils.GetParameterValue(element, typeParameters.First(), convertToProjectUnits)?.ToString();
             }
 
             return string.Empty;
