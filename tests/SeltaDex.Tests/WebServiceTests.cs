@@ -12,7 +12,7 @@ using Units = SeltaDex.Enumerations.Units;
 
 namespace SeltaDex.Tests
 {
-    public class NetworkJobTests : IClassFixture<LcaServiceFixture>
+    public class WebServiceTests : IClassFixture<LcaServiceFixture>
     {
         private const string Anna = "anna";
         private const string AnnasPassword = "carbon-2026";

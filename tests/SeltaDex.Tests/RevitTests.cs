@@ -15,7 +15,7 @@ using Units = SeltaDex.Enumerations.Units;
 
 namespace SeltaDex.Tests
 {
-    public class RevitJobTests
+    public class RevitTests
     {
         private static readonly ElementId AllPhases = ElementId.InvalidElementId;
 
