@@ -291,7 +291,7 @@ namespace ObdaTo
                 string createExcelResult = excelExport.FillSheet(fileName, materialsInfo, application.VersionNumber.ToString(), e.Properties.Properties.Where(p => !p.IsRequered && p.Include).Select(p => p.Name), thicknessUnitType);
                 if (createExcelResult == "success")
                 {
-                    if ((InternetConnection.ConnectMain()))
+                    if (InternetConnection.ConnectMain())
                     {
                         if (InternetConnection.CheckForInternetConnection("browser_url"))
                         {
@@ -442,7 +442,7 @@ namespace ObdaTo
             User user = null;
             if (!string.IsNullOrEmpty(login))
             {
-                if ((InternetConnection.ConnectMain()))
+                if (InternetConnection.ConnectMain())
                 {
                     if (InternetConnection.CheckForInternetConnection("app_url"))
                     {

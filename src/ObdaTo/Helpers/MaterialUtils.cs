@@ -177,12 +177,12 @@ namespace ObdaTo.Helpers
             // Built-in category names start with "OST_", so the first four characters are dropped,
             // e.g. OST_StructuralColumns becomes StructuralColumns.
             string category = categoryName.Substring(4); // remove OST_ prefix
-            if (category.Length > 11 && (category.Substring(0, 10).ToLower()) == "structural")
+            if (category.Length > 11 && category.Substring(0, 10).ToLower() == "structural")
             {
                 applicationStructure = true;
             }
 
-            exportInfo.Structural = (applicationStructure || isStructural);
+            exportInfo.Structural = applicationStructure || isStructural;
 
             exportInfo.AnnualMaintanceCost = materialModel.AnnualMaintanceCost;
             exportInfo.UnitCost = materialModel.UnitCost;
