@@ -70,11 +70,11 @@ namespace MaterialBase
                     calculationResult.IntensityQuintile = GetNumericResult(dataRow, intensityQuintileIndex);
                     calculationResult.AbsoluteShareQuintile = GetNumericResult(dataRow, absoluteShareQuintileIndex);
                     calculationResult.Warning = GetStringResult(dataRow, warningIndex);
-                    var needValidThickness = GetStringResult(dataRow, thicknessIndex);
+                    var thicknessText = GetStringResult(dataRow, thicknessIndex);
                     double numericThickness = 0;
                     // The flag is true for a nonzero number cell, or for text that parses to a
                     // nonzero number in the current culture.
-                    double.TryParse(needValidThickness, out numericThickness);
+                    double.TryParse(thicknessText, out numericThickness);
                     calculationResult.IsValidThickness = numericThickness != 0 || GetNumericResult(dataRow, thicknessIndex) != 0;
                     sum += calculationResult.ResultAbsolute;
                     calculationResults.Add(calculationResult);

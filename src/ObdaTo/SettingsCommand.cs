@@ -62,13 +62,13 @@ namespace ObdaTo
             // Shared state from a previous run is cleared before the dialog is built around it.
             RevitUtil.Instance.Clear();
 
-            mainDialog = new MainDialog(commandData.Application.ActiveUIDocument.Document, LoginAction, VarifyUser, new SearchProvider(), RevitUtil.Instance, LinkAction);
-            var documentTitle = commandData.Application.ActiveUIDocument.Document.PathName;
+            mainDialog = new MainDialog(document, LoginAction, VarifyUser, new SearchProvider(), RevitUtil.Instance, LinkAction);
+            var documentTitle = document.PathName;
             // Saved models show their file name; unsaved ones fall back to the document title.
             if (!string.IsNullOrEmpty(documentTitle))
                 documentTitle = Path.GetFileName(documentTitle);
             else
-                documentTitle = commandData.Application.ActiveUIDocument.Document.Title;
+                documentTitle = document.Title;
             // Version and build date come from the panel assembly when it is loaded, otherwise
             // from this assembly.
             var assembly = AssemblyHelpers.GetAssemblyByName("MaterialExportAddinPanel");

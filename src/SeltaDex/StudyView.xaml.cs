@@ -46,7 +46,7 @@ namespace SeltaDex
 
         public void Apply()
         {
-            //put valus form the tree into the documents metho
+            // Puts the checks of the tree into the documents.
             viewModel.Apply();
         }
     }
